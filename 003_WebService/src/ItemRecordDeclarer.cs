@@ -1,0 +1,54 @@
+using Microsoft.Office.RecordsManagement.RecordsRepository;
+using Microsoft.SharePoint;
+using Pelmetro.WebService.Connector;
+using System;
+
+public class ItemRecordDeclarer
+{
+	private const string DeclaredRecordField = "_vti_ItemDeclaredRecord";
+
+	private const string HoldRecordStatusField = "_vti_ItemHoldRecordStatus";
+
+	private const string LockOverlayIcon = "lockoverlay.png";
+
+	[NonSerialized]
+	internal string CachedTag;
+
+	public static void DeclareRecordWithHold(SPList list, int itemId, DateTime declaredDate)
+	{
+		SPListItem sPListItem = list.GetItemById(itemId);
+		// Falls back to site settings when the user has none.
+		SPRegionalSettings t = sPListItem.Web.CurrentUser.RegionalSettings;
+		if (t == null)
+		{
+			t = sPListItem.Web.RegionalSettings;
+		}
+		// Only UTC dates are converted; Local or Unspecified values are stored as given.
+		if (declaredDate.Kind == DateTimeKind.Utc)
+		{
+			declaredDate = t.TimeZone.UTCToLocalTime(declaredDate);
+		}
+		ItemHoldRecordStatus itemHoldRecordStatus;
+		if (!Records.IsRecord(sPListItem))
+		{
+			Records.DeclareItemAsRecord(sPListItem);
+			// The item is fetched again after declaring, since the earlier instance no longer
+			// shows the record fields just set.
+			sPListItem = list.GetItemById(itemId);
+		}
+		using (IDisposable scope = global::c.a())
+		{
+			itemHoldRecordStatus = (ItemHoldRecordStatus)sPListItem[HoldRecordStatusField];
+			// The lock icon needs both flags; either one alone leaves the overlay unchanged.
+			if ((itemHoldRecordStatus & ItemHoldRecordStatus.DeleteBlocked) == ItemHoldRecordStatus.DeleteBlocked
+				&& (itemHoldRecordStatus & ItemHoldRecordStatus.EditBlocked) == ItemHoldRecordStatus.EditBlocked)
+			{
+				sPListItem.IconOverlay = LockOverlayIcon;
+			}
+			sPListItem[DeclaredRecordField] = declaredDate;
+			// SystemUpdate(false) saves without a new version and without changing modified date
+			// or editor, so the declaration date does not touch version history.
+			sPListItem.SystemUpdate(false);
+		}
+	}
+}
