@@ -10,7 +10,7 @@ namespace SnapDb
   /// <summary>
   /// Represents a table connection to a set of key-value pairs.
   /// </summary>
-  public class SnapDbTableConnection<TKey, TValue> : ITableConnection<TKey, TValue>
+  public class SnapDbTableConnection<TKey, TValue> : ITableConnection<TKey, TValue>, IDisposable
   {
     private const string InMemoryTableName = "MEMORY";
 

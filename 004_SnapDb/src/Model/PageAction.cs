@@ -6,6 +6,7 @@ namespace SnapDb.Model;
 internal enum PageAction : byte
 {
     Read = 0, //0000_0000
+    None = Read,
     Write = 16, //0001_0000
     Restore = 64, //0100_0000
     Delete = 128, //1000_0000
