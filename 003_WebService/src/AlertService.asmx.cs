@@ -87,7 +87,7 @@ public static class AlertXmlSerializer
         }
         catch (Exception ex)
         {
-            result = d.a(ex);
+            result = ErrorFormatter.Format(ex);
         }
 
         return result;
@@ -102,7 +102,7 @@ public static class AlertXmlSerializer
         }
         catch (Exception ex)
         {
-            result = d.a(ex);
+            result = ErrorFormatter.Format(ex);
         }
         return result;
     }
@@ -116,7 +116,7 @@ public static class AlertXmlSerializer
         }
         catch (Exception ex)
         {
-            result = d.a(ex);
+            result = ErrorFormatter.Format(ex);
         }
         return result;
     }
@@ -151,7 +151,7 @@ public static class AlertXmlSerializer
         }
         catch (Exception ex)
         {
-            result = d.a(ex);
+            result = ErrorFormatter.Format(ex);
         }
         return result;
     }
@@ -194,7 +194,7 @@ public static class AlertXmlSerializer
         }
         catch (Exception ex)
         {
-            result = d.a(ex);
+            result = ErrorFormatter.Format(ex);
         }
         return result;
     }

@@ -15,8 +15,8 @@ public static class JobRunner2
         if (job == null)
             throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Error: Can't find job '{0}' passed as argument.", name));
 
-        // Execute runs the job against this fixed content database id, not the site's own.
-        job.Execute(new Guid("70ed1459-000a-4048-ab05-6ebfdc9c8f67"));
+        // Execute runs the job against the site's own content database, the one WaitForJobCompletion checks.
+        job.Execute(site.ContentDatabase.Id);
 
         return job.Id;
     }
