@@ -25,4 +25,20 @@ using (var table = new SnapDbTableConnection<string, int>(options))
     }
 }
 
+var connection = new SnapDbConnection(new SnapDbOptions { Path = Path.Combine(folder, "db") });
+using (var transaction = connection.BeginTransaction())
+{
+    var stock = transaction.OpenTable<string, int>("stock");
+    stock["pen"] = 12;
+    stock["ink"] = stock["pen"] / 4;
+    transaction.Commit();
+}
+
+using (var transaction = connection.BeginTransaction())
+{
+    var stock = transaction.OpenTable<string, int>("stock");
+    Console.WriteLine($"tables: {string.Join(", ", connection.Schema.GetTables())}; stock: "
+        + string.Join(", ", stock.Select(x => $"{x.Key}={x.Value}")));
+}
+
 Directory.Delete(folder, true);
