@@ -1,5 +1,5 @@
 // Stand-in for IIS and SharePoint's web front end: serves the service's .asmx over HTTP on 127.0.0.1 through
-// Mono's ASP.NET. "<web url>/_vti_bin/<name>.asmx" runs the site's "<name>.asmx"; Request.RawUrl keeps the path.
+// Mono's ASP.NET. "<web url>/_vti_bin/<name>.asmx" runs the site's "<name>.asmx"; Request.Path and RawUrl keep the URL.
 using System;
 using System.IO;
 using System.Linq;
@@ -58,6 +58,7 @@ public class WorkerRequest : SimpleWorkerRequest
 
     public override string GetHttpVerbName() { return _context.Request.HttpMethod; }
     public override string GetRawUrl() { return _context.Request.RawUrl; }
+    public override string GetUriPath() { return _context.Request.Url.AbsolutePath; }
     public override int GetLocalPort() { return _context.Request.LocalEndPoint.Port; }
     public override string GetKnownRequestHeader(int index) { return _context.Request.Headers[GetKnownRequestHeaderName(index)]; }
     public override string[][] GetUnknownRequestHeaders()
