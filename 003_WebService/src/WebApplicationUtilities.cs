@@ -44,7 +44,7 @@ public static class WebApplicationUtilities
                         LCID = rootWeb.Language,
                         LastModifiedDate = site.LastContentModifiedDate,
                         Address = site.Url,
-                        WebTemplateName = rootWeb.WebTemplate,
+                        WebTemplateName = rootWeb.WebTemplate + "#" + rootWeb.Configuration,
                         Webs = includeSubSites ? GetWebs(site) : null
                     });
                 }

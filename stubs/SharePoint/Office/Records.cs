@@ -27,7 +27,7 @@ namespace Microsoft.Office.RecordsManagement.RecordsRepository
             object status = item[HoldRecordStatusField];
             item[HoldRecordStatusField] = (status == null ? 0 : Convert.ToInt32(status)) | Record
                 | (restrictions.Contains("BlockEdit") ? EditBlocked : 0) | (restrictions.Contains("BlockDelete") ? DeleteBlocked : 0);
-            item[DeclaredRecordField] = DateTime.Now;
+            item[DeclaredRecordField] = item.Web.Now;
             item.SystemUpdate(false);
         }
     }
