@@ -276,9 +276,10 @@ namespace Microsoft.SharePoint
         public string LookupList => X.S(schema, "List");
         public string LookupField => X.S(schema, "ShowField") ?? "Title";
 
-        /// <summary>An id becomes "id;#text" with the looked-up item's shown value.</summary>
+        /// <summary>An id (or its text) becomes "id;#text" with the looked-up item's shown value.</summary>
         internal override object Normalize(object value)
         {
+            if (value is string s && int.TryParse(s, out int number)) value = number;
             switch (value)
             {
                 case int id: return id + ";#" + Text(id);
@@ -305,7 +306,7 @@ namespace Microsoft.SharePoint
         {
             var site = ParentList.ParentWeb.Site;
             if (value is SPUser user) value = user.ID;
-            if (value is string s && s.Length > 0 && !s.Contains(";#")) value = int.TryParse(s, out int id) ? id : site.EnsureUser(s).ID;
+            if (value is string s && s.Length > 0 && !s.Contains(";#") && !int.TryParse(s, out _)) value = site.EnsureUser(s).ID;
             return base.Normalize(value);
         }
 

@@ -27,7 +27,7 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; private set; }
         public SPWeb Web { get; private set; }
 
-        /// <summary>The site collection and web whose server-relative URL is the longest prefix of the request's path.</summary>
+        /// <summary>The site collection and web whose server-relative URL is the longest prefix of the request's path (RawUrl).</summary>
         public static SPContext Current
         {
             get
@@ -36,7 +36,7 @@ namespace Microsoft.SharePoint
                 var farm = SPFarm.Local;
                 if (http == null || farm == null) return null;
                 if (http.Items["SPContext"] is SPContext cached) return cached;
-                string path = http.Request.Path, authority = http.Request.Url.Authority;
+                string path = Uri.UnescapeDataString(http.Request.RawUrl.Split('?')[0]), authority = http.Request.Url.Authority;
                 var site = farm.WebApplications.SelectMany(w => w.Sites.list).Where(s => SPSite.Under(path, s.ServerRelativeUrl))
                     .OrderByDescending(s => s.WebApplication.AlternateUrls.Any(u => string.Equals(u.Uri.Authority, authority, StringComparison.OrdinalIgnoreCase)))
                     .ThenByDescending(s => s.ServerRelativeUrl.Length).FirstOrDefault();
