@@ -46,8 +46,6 @@ namespace Microsoft.SharePoint
         [ThreadStatic] static bool disabled;
         /// <summary>Whether list events fire on this thread.</summary>
         public bool EventFiringEnabled { get => !disabled; set => disabled = !value; }
-        protected void DisableEventFiring() => disabled = true;
-        protected void EnableEventFiring() => disabled = false;
     }
 
     public partial class SPItemEventReceiver : SPEventReceiverBase { }

@@ -35,7 +35,7 @@ namespace Microsoft.SharePoint
                 var http = HttpContext.Current;
                 var farm = SPFarm.Local;
                 if (http == null || farm == null) return null;
-                if (http.Items["SPContext"] is SPContext cached) return cached;
+                if (http.Items["SPContext"] is SPContext cached && cached.Site.WebApplication.Farm == farm) return cached;
                 string path = Uri.UnescapeDataString(http.Request.RawUrl.Split('?')[0]), authority = http.Request.Url.Authority;
                 var site = farm.WebApplications.SelectMany(w => w.Sites.list).Where(s => SPSite.Under(path, s.ServerRelativeUrl))
                     .OrderByDescending(s => s.WebApplication.AlternateUrls.Any(u => string.Equals(u.Uri.Authority, authority, StringComparison.OrdinalIgnoreCase)))
