@@ -1,7 +1,8 @@
 // Stands in for SharePoint's alerts and alert templates (Microsoft.SharePoint: SPAlert, SPAlertCollection,
 // SPAlertTemplate(Collection), SPPropertyBag). Alerts are kept per web; an alert's changes are saved by Update.
 // Farm file: alert templates at the farm, <AlertTemplate Name="SPAlertTemplateType.GenericList"> (the template's xml,
-// e.g. <Filters><FilterDefinition><ShortName/><Query/></FilterDefinition></Filters>) </AlertTemplate>; alerts inside <List>:
+// e.g. <Filters><FilterDefinition><ShortName/><Query/></FilterDefinition></Filters>, and <Localized Lcid="1036"> the
+// same in that language </Localized>) </AlertTemplate>; alerts inside <List>:
 //  <Alert Id User="(login; none for user id 0)" Title AlertType="List|Item" ItemId EventType="All" AlertFrequency="Daily"
 //   Status="Active" DeliveryChannels="Email" AlertTime Template="(name)" Filter> <Property Name Value/> </Alert>
 using System;
@@ -136,10 +137,21 @@ namespace Microsoft.SharePoint
 
     public partial class SPAlertTemplate
     {
+        readonly Dictionary<uint, string> localized;
+
+        internal SPAlertTemplate(XElement e)
+        {
+            Name = X.S(e, "Name");
+            var template = new XElement(e);
+            template.Elements("Localized").Remove();
+            Xml = template.ToString(SaveOptions.DisableFormatting);
+            localized = e.Elements("Localized").ToDictionary(l => (uint)X.I(l, "Lcid", 0), l => new XElement(template.Name, template.Attributes(), l.Nodes()).ToString(SaveOptions.DisableFormatting));
+        }
+
         public string Name { get; set; }
         public string Xml { get; set; }
-        /// <summary>The template's xml for that language (the farm file holds one version of it).</summary>
-        public string GetLocalizedXml(uint lcid) => Xml;
+        /// <summary>The template's xml in that language, else its own xml.</summary>
+        public string GetLocalizedXml(uint lcid) => localized.TryGetValue(lcid, out string xml) ? xml : Xml;
     }
 
     public partial class SPAlertTemplateCollection : IEnumerable<SPAlertTemplate>

@@ -1,7 +1,7 @@
 // Stands in for SharePoint's farm, web applications, content databases and alternate URLs
 // (Microsoft.SharePoint.Administration), and loads the farm's content from the farm file.
 // Farm file (see stubs/farm.xml): plain XML, scalars as attributes, web URLs server-relative ("/", "/sites/a"):
-//  <Farm CurrentUser="DOMAIN\login"> <FarmAdministrator Login=".."/> <AlertTemplate Name=".."> (template xml) </AlertTemplate>
+//  <Farm CurrentUser="DOMAIN\login"> <FarmAdministrator Login=".."/> <AlertTemplate Name=".."> (template xml) </AlertTemplate> (Alert.cs)
 //   <WebApplication Id Name MaximumFileSize(MB)> <AlternateUrl Url Zone/> <ContentDatabase Id Name/>
 //    <Site Id Url ContentDatabase LastContentModified> User*, Group*, RoleDefinition*, then the root <Web> (see Web.cs)
 // SPFarm.Local is loaded lazily from the file named by SHAREPOINT_FARM_FILE; SPFarm.Load(path) loads another one.
@@ -52,7 +52,7 @@ namespace Microsoft.SharePoint.Administration
             Source = e;
             CurrentUserLogin = X.S(e, "CurrentUser");
             Administrators = e.Elements("FarmAdministrator").Select(a => X.S(a, "Login")).ToList();
-            AlertTemplates = e.Elements("AlertTemplate").Select(t => new SPAlertTemplate { Name = X.S(t, "Name"), Xml = t.ToString(SaveOptions.DisableFormatting) }).ToList();
+            AlertTemplates = e.Elements("AlertTemplate").Select(t => new SPAlertTemplate(t)).ToList();
             foreach (var w in e.Elements("WebApplication")) WebApplications.Add(new SPWebApplication(this, w));
             LoadAdministration(e);
         }
