@@ -17,6 +17,8 @@ public static class Program
         while (!Directory.Exists(Path.Combine(dir.FullName, "003_WebService/site")))
             dir = dir.Parent;
         Environment.SetEnvironmentVariable("SHAREPOINT_FARM_FILE", Path.GetFullPath(args[0]));
+        // A build that copies into the site's bin would otherwise unload the application and stop the host.
+        Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "disabled");
         var server = (Server)ApplicationHost.CreateApplicationHost(typeof(Server), "/", Path.Combine(dir.FullName, "003_WebService/site"));
         server.Run(int.Parse(args[1]));
     }
