@@ -76,8 +76,8 @@ namespace Pelmetro.WebService.Connector
 					throw new ArgumentException("Malformed file URL");
 				string folderPath = fileUrl.Substring(0, lastIndex);
 				var folder = web.GetFolder(folderPath);
-				// Throws ArgumentException when no folder object is returned for the path.
-				if (folder == null)
+				// Throws ArgumentException when no folder exists at the path.
+				if (!folder.Exists)
 					throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "No folder found at path '{0}'", folderPath));
 				// Creates the file as a wiki page template inside the parent folder, under the
 				// full given URL.
