@@ -2,7 +2,8 @@
 // attachments, moderation, lookup and user values). Items hold local times in the web's regional time zone; version ids
 // are major * 512 + minor ("2.1"), Versions[0] is the current version. Update stamps Editor and Modified (unless they
 // were set on this instance) and, on a versioned list, adds a version (not for a change of approval status alone);
-// SystemUpdate(false), UpdateOverwriteVersion and the non-public UpdateInternal save over the current version.
+// SystemUpdate(false), UpdateOverwriteVersion and the non-public UpdateInternal save over the current version; a checked-out
+// file's saves wait for its check-in.
 // Farm file, inside <List>:
 //  <Item Id Folder="(list-relative folder)" Name="(file or folder name)" Type="Folder" CheckedOutBy="login" Unique>
 //   <Version Label="1.0" Comment Content="(file text)"> <Value Name="(internal name)">text (users by login)</Value> </Version>
@@ -124,7 +125,7 @@ namespace Microsoft.SharePoint
         internal readonly SPList list;
         internal ItemData data;
         internal readonly Dictionary<string, object> v;
-        internal readonly HashSet<string> set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        internal readonly HashSet<string> set = new HashSet<string>(StringComparer.OrdinalIgnoreCase), touched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<string, byte[]> att;
         internal byte[] pendingContent;
         internal string pendingComment;
@@ -180,6 +181,7 @@ namespace Microsoft.SharePoint
                 string key = Key(name);
                 v[key] = list.Normalize(key, value);
                 set.Add(key);
+                touched.Add(key);
             }
         }
 
@@ -195,8 +197,13 @@ namespace Microsoft.SharePoint
 
         public void UpdateOverwriteVersion() => Save(true, false);
 
-        /// <summary>The internal save that callers reach by reflection: the values as set, over the current version.</summary>
-        void UpdateInternal(bool system, bool preserveVersion, Guid newId, bool migration, bool publish, bool noVersion, bool checkOut, bool keepStatus, bool suppressEvents) => Save(false, false);
+        /// <summary>The internal save that callers reach by reflection: the values as set, over the current version. An append-only
+        /// field's text belongs to the save that appended it: this save keeps none that was not set on this instance (callers write it back).</summary>
+        void UpdateInternal(bool system, bool preserveVersion, Guid newId, bool migration, bool publish, bool noVersion, bool checkOut, bool keepStatus, bool suppressEvents)
+        {
+            foreach (var f in Fields.OfType<SPFieldMultiLineText>().Where(f => f.AppendOnly && !touched.Contains(f.InternalName))) v[f.InternalName] = null;
+            Save(false, false);
+        }
 
         internal void Save(bool stamp, bool newVersion)
         {
@@ -224,6 +231,13 @@ namespace Microsoft.SharePoint
                     if (!set.Contains("Editor")) this["Editor"] = user;
                     if (!set.Contains("Modified")) this["Modified"] = now;
                     if (list.EnableModeration && !set.Contains("_ModerationStatus") && !moderationOnly) v["_ModerationStatus"] = (int)SPModerationStatusType.Pending;
+                }
+                if (!isNew && data.IsFile && data.CheckedOutBy != null)
+                {
+                    // A checked-out file's changes wait for its check-in.
+                    data.Values = ItemData.Copy(v);
+                    set.Clear();
+                    return;
                 }
                 var current = isNew ? null : data.Current;
                 int id = current == null ? (data.IsLibrary && list.EnableMinorVersions ? 1 : 512)
