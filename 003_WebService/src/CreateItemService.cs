@@ -699,7 +699,7 @@ public class CreateItemService
 			{
 				list.Add(matcher.File.UIVersion);
 				matcher.File.CheckOut();
-				string minorComment = (matcher.File.MinorVersion == minorVersion) ? metadata.CheckInComment : null;
+				string minorComment = (matcher.File.MinorVersion == minorVersion - 1) ? metadata.CheckInComment : null;
 				matcher.File.CheckIn(minorComment, SPCheckinType.MinorCheckIn);
 			}
 		}

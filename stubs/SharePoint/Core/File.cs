@@ -84,6 +84,7 @@ namespace Microsoft.SharePoint
             if (d.CheckedOutBy == null) throw new SPException("The file " + path + " is not checked out.");
             d.CheckedOutBy = null;
             d.Content = d.Current.Content;
+            d.Values = ItemData.Copy(d.Current.Values);
         }
 
         public void CheckIn(string comment, SPCheckinType checkinType)
