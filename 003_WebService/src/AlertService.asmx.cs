@@ -383,6 +383,7 @@ public static class AlertXmlSerializer
                 writer.WriteAttributeString(DayOfWeekAttribute, alertTime.DayOfWeek.ToString());
                 writer.WriteAttributeString(HourAttribute, alertTime.Hour.ToString(CultureInfo.InvariantCulture));
                 writer.WriteAttributeString(DeliveryChannelsAttribute, ((int)alert.DeliveryChannels).ToString(CultureInfo.InvariantCulture));
+                WriteMobilePhone(writer, alert);
                 WriteFilterAttributes(writer, alert);
                 // This is written as "true" or "false", which GetBoolAttribute parses back.
                 writer.WriteAttributeString(HasMobileUrlAttribute, alert.Properties.ContainsKey(MobileUrlProperty).ToString(CultureInfo.InvariantCulture).ToLowerInvariant());
@@ -617,6 +618,7 @@ public static class AlertXmlSerializer
             if (currentPhone != null && string.IsNullOrEmpty(currentPhone as string))
             {
                 userItem["MobilePhone"] = mobilePhone;
+                userItem.Update();
             }
         }
         catch

@@ -104,8 +104,8 @@ namespace Microsoft.SharePoint
             lock (web.alerts)
             {
                 if (ID == Guid.Empty) ID = Guid.NewGuid();
-                web.alerts.RemoveAll(a => a.ID == ID);
-                web.alerts.Add(Copy());
+                int index = web.alerts.FindIndex(a => a.ID == ID);
+                if (index < 0) web.alerts.Add(Copy()); else web.alerts[index] = Copy();
             }
         }
 
