@@ -89,14 +89,17 @@ public class CreateItemTests
     }
 
     [Fact]
-    public void ContinueCreateItemFinishesVersionsPastPendingLimit()
+    public void ContinueCreateItemFinishesItemAndDocumentPastPendingVersionLimit()
     {
-        var first = Create(Metadata(Tasks, "Lists/Tasks/x", "102.0", "SupportItemCreationContinuation='true'"), "");
-        Assert.False(first.IsCompleted);
-        Assert.Equal("101.0", Item(Tasks, first.Id).Versions[0].VersionLabel);
-        var last = new PelmetroServiceConnector().ContinueCreateItem(Metadata(Tasks, "Lists/Tasks/x", "102.0", "ListItemId='" + first.Id + "'"));
-        Assert.Equal(new object[] { first.Id, "102.0", true }, new object[] { last.Id, last.Version, last.IsCompleted });
-        Assert.Equal("102.0", Item(Tasks, first.Id).Versions.Cast<SPListItemVersion>().Single().VersionLabel);
+        foreach (var c in new[] { new[] { Tasks, "Lists/Tasks/x", "101.0" }, new[] { Docs, "Docs/new.txt", "100.0" } })
+        {
+            var first = Create(Metadata(c[0], c[1], "102.0", "SupportItemCreationContinuation='true'"), "");
+            Assert.False(first.IsCompleted);
+            Assert.Equal(c[2], Item(c[0], first.Id).Versions[0].VersionLabel);
+            var last = new PelmetroServiceConnector().ContinueCreateItem(Metadata(c[0], c[1], "102.0", "ListItemId='" + first.Id + "'"));
+            Assert.Equal(new object[] { first.Id, "102.0", true }, new object[] { last.Id, last.Version, last.IsCompleted });
+            Assert.Equal("102.0", Item(c[0], first.Id).Versions.Cast<SPListItemVersion>().Single().VersionLabel);
+        }
     }
 
     [Fact]
