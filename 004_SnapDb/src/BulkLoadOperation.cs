@@ -200,7 +200,7 @@ namespace SnapDb
                 if (_internalNodePages.Count > 0)
                 {
                     // The first key of the new leaf becomes its separator in the parent.
-                    var internalNewEntry = new InternalNodeEntry(newEntry.Key, new PagePointer(_table.TransactionNumber, _currentLeafPage.Address));
+                    var internalNewEntry = new InternalNodeEntry(_table.CopyContent(newEntry.Key), new PagePointer(_table.TransactionNumber, _currentLeafPage.Address));
                     AddToInternalNode(0, internalNewEntry);
                 }
                 else

@@ -116,6 +116,27 @@ public class TableConnectionTests
     }
 
     [Fact]
+    public void BulkLoadedLongKeysCanBeRemoved()
+    {
+        var path = TempPath();
+        var keys = Enumerable.Range(0, 400).Select(i => new string('k', 600) + i.ToString("D3")).ToList();
+        using (var table = Open<string, int>(path))
+        {
+            using (var load = table.BeginBulkLoad())
+            {
+                keys.ForEach(k => load.Add(k, 1));
+                load.Commit();
+            }
+
+            keys.Where((_, i) => i % 2 == 0).ToList().ForEach(k => table.Remove(k));
+            table.Commit();
+        }
+
+        using var reopened = Open<string, int>(path);
+        Assert.Equal(keys.Where((_, i) => i % 2 == 1), reopened.Select(x => x.Key));
+    }
+
+    [Fact]
     public void BatchedWriterPutsAndFactorySeesRows()
     {
         using var table = Open<string, int>(TempPath());

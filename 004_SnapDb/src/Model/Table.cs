@@ -177,6 +177,11 @@ internal sealed class Table : IDisposable
         return entry;
     }
 
+    /// <summary>
+    /// The content in pages of its own, so a separator never shares a row's key pages.
+    /// </summary>
+    public ContentEntry CopyContent(ContentEntry content) => StoreContent(new ContentEntry(ReadContent(content)));
+
     public PageStream GetNewPage()
     {
         return NewPageStream(_reuse && _deleted!.TryGetDeletedPageAddress(out var address) ? address : NextAddress());
@@ -468,7 +473,7 @@ internal sealed class Table : IDisposable
         var right = page.NewSibling();
         page.Reset(entries.Take(middle));
         right.Reset(entries.Skip(middle));
-        var separator = new InternalNodeEntry(StoreContent(new ContentEntry(ReadContent(entries[middle].Key))), new PagePointer(TransactionNumber, right.Address));
+        var separator = new InternalNodeEntry(CopyContent(entries[middle].Key), new PagePointer(TransactionNumber, right.Address));
         if (level > 0)
         {
             var parent = locations[level - 1];
