@@ -46,14 +46,8 @@ public class AlertTests
         Assert.InRange(weekly.AlertTime, DateTime.Now, DateTime.Now.AddDays(7));
         Assert.Equal(new[] { 8, 9 }, new[] { daily.AlertTime.Hour, weekly.AlertTime.Hour });
         Assert.Equal(DayOfWeek.Tuesday, weekly.AlertTime.DayOfWeek);
-    }
-
-    [Fact]
-    public void SmsAlertTakesUserMobilePhoneToTarget()
-    {
-        var exported = TestFarm.Open("alerts").GetListUserAlerts(Tasks);
-        TestFarm.Open("alerts", "/sites/target").AddUserAlerts(exported);
-        Assert.Equal("+15550101", SPContext.Current.Web.SiteUserInfoList.GetItemById(1)["MobilePhone"]);
+        // The SMS alert takes its user's mobile phone along.
+        Assert.Equal("+15550101", web.SiteUserInfoList.GetItemById(1)["MobilePhone"]);
     }
 
     [Fact]

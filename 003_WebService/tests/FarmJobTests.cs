@@ -72,19 +72,11 @@ public class FarmJobTests
     }
 
     [Fact]
-    public void HasRightsToExecuteJobGivesFarmAdministratorRightsOnExistingJob()
+    public void HasRightsToExecuteJobGivesRightsToFarmAdministratorOnly()
     {
-        var rights = TestFarm.Open("admin").HasRightsToExecuteJob("job-cleanup");
-        Assert.Equal(Cleanup, rights.JobId);
-        Assert.True(rights.HasRights);
-    }
-
-    [Fact]
-    public void HasRightsToExecuteJobRefusesOtherUser()
-    {
-        var rights = TestFarm.Open("user").HasRightsToExecuteJob("job-cleanup");
-        Assert.Equal(Cleanup, rights.JobId);
-        Assert.False(rights.HasRights);
+        var admin = TestFarm.Open("admin").HasRightsToExecuteJob("job-cleanup");
+        var other = TestFarm.Open("user").HasRightsToExecuteJob("job-cleanup");
+        Assert.Equal(new object[] { Cleanup, true, Cleanup, false }, new object[] { admin.JobId, admin.HasRights, other.JobId, other.HasRights });
     }
 
     [Fact]

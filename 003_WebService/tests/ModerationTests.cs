@@ -8,26 +8,20 @@ public class ModerationTests
 
     internal static SPListItem Item(Guid list) => SPContext.Current.Web.Lists.GetList(list, false).GetItemById(1);
 
+    // A list item approved; a library file set Pending (first written as Denied).
     [Fact]
-    public void SetItemModerationStatusKeepsEditorAndModified()
+    public void SetItemAndFileModerationStatusKeepEditorAndModified()
     {
-        TestFarm.Open("updates").SetItemModerationStatus(Tasks, 1, SPModerationStatusType.Approved, "ok", true);
-        var item = Item(Tasks);
-        Assert.Equal(SPModerationStatusType.Approved, item.ModerationInformation.Status);
-        Assert.Equal("ok", item.ModerationInformation.Comment);
-        Assert.Equal("2;#Ben", item["Editor"]);
-        Assert.Equal(new DateTime(2026, 1, 2, 10, 0, 0), item["Modified"]);
-    }
-
-    [Fact]
-    public void SetFileModerationStatusSetsPendingAndKeepsEditorAndModified()
-    {
-        TestFarm.Open("updates").SetFileModerationStatus("Docs/a.txt", SPModerationStatusType.Pending, "wait", true);
-        var item = Item(Docs);
-        Assert.Equal(SPModerationStatusType.Pending, item.ModerationInformation.Status);
-        Assert.Equal("wait", item.ModerationInformation.Comment);
-        Assert.Equal("2;#Ben", item["Editor"]);
-        Assert.Equal(new DateTime(2026, 1, 2, 10, 0, 0), item["Modified"]);
+        var service = TestFarm.Open("updates");
+        service.SetItemModerationStatus(Tasks, 1, SPModerationStatusType.Approved, "ok", true);
+        service.SetFileModerationStatus("Docs/a.txt", SPModerationStatusType.Pending, "wait", true);
+        Assert.Equal(new object[] { SPModerationStatusType.Approved, "ok", SPModerationStatusType.Pending, "wait" },
+            new object[] { Item(Tasks).ModerationInformation.Status, Item(Tasks).ModerationInformation.Comment, Item(Docs).ModerationInformation.Status, Item(Docs).ModerationInformation.Comment });
+        foreach (var item in new[] { Item(Tasks), Item(Docs) })
+        {
+            Assert.Equal("2;#Ben", item["Editor"]);
+            Assert.Equal(new DateTime(2026, 1, 2, 10, 0, 0), item["Modified"]);
+        }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Xml;
 using Microsoft.SharePoint.Utilities;
 using Nintex.Workflow;
 using Pelmetro.WebService.Entities;
@@ -18,17 +19,25 @@ public class NintexTests
         Assert.NotEqual("s3cret", constants[1].Value);
     }
 
+    // Added on another web at web and at farm scope.
     [Fact]
-    public void AddNintexConstantStoresExportedSecureValuePlain()
+    public void AddNintexConstantStoresExportedSecureValuePlainAtItsScope()
     {
         var exported = TestFarm.Open("nintex", "/sub").GetNintexConstants()[1];
+        var service = TestFarm.Open("nintex", "/sites/other");
         exported.Scope = WorkflowConstantScope.Web;
-        var added = TestFarm.Open("nintex", "/sites/other").AddNintexConstant(exported);
+        var added = service.AddNintexConstant(exported);
+        exported.Scope = WorkflowConstantScope.Farm;
+        var farm = service.AddNintexConstant(exported);
         var stored = WorkflowConstant.Retrieve(added.Id);
-        Assert.Equal("s3cret", stored.Value);
+        var storedFarm = WorkflowConstant.Retrieve(farm.Id);
+        Assert.Equal(new[] { "s3cret", "s3cret" }, new[] { stored.Value, storedFarm.Value });
         Assert.Equal(new Guid("f0000000-0000-4000-8000-000000000003"), stored.WebId);
-        Assert.Equal(WorkflowConstantScope.Web, added.Scope);
+        Assert.Equal(Guid.Empty, storedFarm.SiteId);
+        Assert.Equal(new[] { WorkflowConstantScope.Web, WorkflowConstantScope.Farm }, new[] { added.Scope, farm.Scope });
         Assert.NotEqual("s3cret", added.Value);
+        Assert.Equal(NintexWorkflowPermissionType.Everyone, farm.PermissionType);
+        Assert.Empty(storedFarm.UsageSecurity);
     }
 
     [Fact]
@@ -51,5 +60,11 @@ public class NintexTests
     private static PrincipalInformation Principal(string login, SPPrincipalType type)
     {
         return new PrincipalInformation { LoginName = login, DisplayName = login, PrincipalType = type };
+    }
+
+    [Fact]
+    public void ImportNintexWorkflowExecutionHistoryRefusesDtd()
+    {
+        Assert.Throws<XmlException>(() => TestFarm.Open("nintex").ImportNintexWorkflowExecutionHistory("<!DOCTYPE WorkflowHistory []><WorkflowHistory/>"));
     }
 }

@@ -1,14 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml.Linq;
 using Xunit;
+using static TestFarm;
 
 public class VersionHistoryTests
 {
-    private const string Service = "http://www.vendor.example/WebService/Version/1.0";
     private static readonly Guid Tasks = new Guid("f0000000-0000-4000-8000-000000000001"), Docs = new Guid("f0000000-0000-4000-8000-000000000002");
 
     private static string[] Attributes(XDocument history, string name)
@@ -58,14 +55,9 @@ public class VersionHistoryTests
     [Fact]
     public void ContinueCreateItemAndGetVersionHistoryAnswerOverSoap()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/team/_vti_bin/PelmetroService.asmx";
-        probe.Stop();
-        var host = Process.Start(new ProcessStartInfo("mono", "stubs/Host/bin/Debug/net48/Host.exe stubs/farm.xml " + url.Split(':', '/')[4]) { WorkingDirectory = TestFarm.RepositoryRoot, UseShellExecute = false, RedirectStandardOutput = true });
-        try
+        TestFarm.WithHost(host =>
         {
-            host.StandardOutput.ReadLine();
+            var url = host + "/team/_vti_bin/PelmetroService.asmx";
             var metadata = "<Item Author='2' Editor='2' Created='2026-03-01T08:00:00Z' Modified='2026-03-02T08:00:00Z' IsCurrentVersion='true' ListId='33333333-0000-4000-8000-000000000005' "
                 + "AbsoluteUrl='http://localhost/team/Lists/TeamTasks/1_.000' Version='3.0' ListItemId='1' IsFolder='false' ModerationComments='' ModerationStatus='' CheckInComment=''/>";
             var result = Soap(url, "ContinueCreateItem", new XElement(XName.Get("metadata", Service), metadata));
@@ -73,20 +65,6 @@ public class VersionHistoryTests
             Assert.Null(result.Element(XName.Get("IsCompleted", Service)));
             var history = XDocument.Parse((string)Soap(url, "GetVersionHistory", new XElement(XName.Get("listId", Service), "33333333-0000-4000-8000-000000000005"), new XElement(XName.Get("itemId", Service), 1)));
             Assert.Equal(new[] { "3.0", "2026-03-02T08:00:00Z", @"DEV\bob" }, new[] { "Number", "Created", "CreatedBy" }.Select(n => Attributes(history, n).Single()));
-        }
-        finally
-        {
-            host.Kill();
-        }
-    }
-
-    private static XElement Soap(string url, string method, params XElement[] parameters)
-    {
-        var client = new WebClient();
-        client.Headers["Content-Type"] = "text/xml; charset=utf-8";
-        client.Headers["SOAPAction"] = "\"" + Service + "/" + method + "\"";
-        XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
-        var answer = client.UploadString(url, new XElement(soap + "Envelope", new XElement(soap + "Body", new XElement(XName.Get(method, Service), parameters))).ToString());
-        return XDocument.Parse(answer).Descendants(XName.Get(method + "Result", Service)).Single();
+        });
     }
 }

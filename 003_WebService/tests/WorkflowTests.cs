@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
-using Nintex.Workflow;
-using Pelmetro.WebService.Entities;
 using Xunit;
 
 public class WorkflowTests
@@ -52,26 +49,5 @@ public class WorkflowTests
         Assert.Contains(list.ToString(), Assert.Throws<KeyNotFoundException>(() => service.GetContentTypeWorkflowAssociationData(ListFlow, "0x0100AA01", list)).Message);
         Assert.Contains("'0x0100AA01'", Assert.Throws<KeyNotFoundException>(() => service.GetContentTypeWorkflowAssociationData(ListFlow, "0x0100AA01", null)).Message);
         Assert.Contains(ListFlow.ToString(), Assert.Throws<KeyNotFoundException>(() => service.GetContentTypeWorkflowAssociationData(ListFlow, "0x0100AA", null)).Message);
-    }
-
-    [Fact]
-    public void AddNintexConstantAtFarmScopeStoresSensitiveValuePlainForEveryone()
-    {
-        var exported = TestFarm.Open("workflows").GetNintexConstants().Single();
-        Assert.NotEqual("k3y", exported.Value);
-        exported.Scope = WorkflowConstantScope.Farm;
-        var added = TestFarm.Open("workflows").AddNintexConstant(exported);
-        var stored = WorkflowConstant.Retrieve(added.Id);
-        Assert.Equal("k3y", stored.Value);
-        Assert.Equal(Guid.Empty, stored.SiteId);
-        Assert.Equal(WorkflowConstantScope.Farm, added.Scope);
-        Assert.Equal(NintexWorkflowPermissionType.Everyone, added.PermissionType);
-        Assert.Empty(stored.UsageSecurity);
-    }
-
-    [Fact]
-    public void ImportNintexWorkflowExecutionHistoryRefusesDtd()
-    {
-        Assert.Throws<XmlException>(() => TestFarm.Open("workflows").ImportNintexWorkflowExecutionHistory("<!DOCTYPE WorkflowHistory []><WorkflowHistory/>"));
     }
 }
