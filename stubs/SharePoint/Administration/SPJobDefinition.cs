@@ -1,6 +1,6 @@
 // Stands in for SharePoint's timer jobs (Microsoft.SharePoint.Administration): a web application's job definitions and
 // their history. Execute runs a job at once and records its run. Farm file, inside <WebApplication>:
-//   <Job Id="guid" Name="job-name"> <History Start="2020-01-01T10:00:00Z" End="..." Status="Succeeded" Database="WSS_Content"/> </Job>
+//   <Job Id="guid" Name="job-name"> <History Start="2020-01-01T10:00:00Z" Status="Succeeded" Database="WSS_Content"/> </Job>
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,24 +23,11 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPJobHistory
     {
-        internal SPJobHistory(Guid jobDefinitionId, DateTime startTime, DateTime endTime, SPRunningJobStatus status, string databaseName)
-        {
-            JobDefinitionId = jobDefinitionId;
-            StartTime = startTime;
-            EndTime = endTime;
-            Status = status;
-            DatabaseName = databaseName;
-        }
+        public DateTime StartTime { get; internal set; }
 
-        public Guid JobDefinitionId { get; private set; }
+        public SPRunningJobStatus Status { get; internal set; }
 
-        public DateTime StartTime { get; private set; }
-
-        public DateTime EndTime { get; private set; }
-
-        public SPRunningJobStatus Status { get; private set; }
-
-        public string DatabaseName { get; private set; }
+        public string DatabaseName { get; internal set; }
     }
 
     public class SPJobDefinitionCollection : List<SPJobDefinition>
@@ -56,8 +43,12 @@ namespace Microsoft.SharePoint.Administration
             WebApplication = webApplication;
             Id = (Guid)element.Attribute("Id");
             Name = (string)element.Attribute("Name");
-            _history = element.Elements("History").Select(h => new SPJobHistory(Id, Utc(h, "Start"), Utc(h, "End"),
-                (SPRunningJobStatus)Enum.Parse(typeof(SPRunningJobStatus), (string)h.Attribute("Status")), (string)h.Attribute("Database"))).ToList();
+            _history = element.Elements("History").Select(h => new SPJobHistory
+            {
+                StartTime = XmlConvert.ToDateTime((string)h.Attribute("Start"), XmlDateTimeSerializationMode.Utc),
+                Status = (SPRunningJobStatus)Enum.Parse(typeof(SPRunningJobStatus), (string)h.Attribute("Status")),
+                DatabaseName = (string)h.Attribute("Database")
+            }).ToList();
         }
 
         public Guid Id { get; private set; }
@@ -75,18 +66,13 @@ namespace Microsoft.SharePoint.Administration
             }
         }
 
-        /// <summary>Runs the job now against the content database and records the run (times in UTC).</summary>
+        /// <summary>Runs the job now against the content database and records the run (its start in UTC).</summary>
         public virtual void Execute(Guid contentDatabaseId)
         {
             DateTime start = DateTime.UtcNow;
             string database = WebApplication.GetContentDatabaseName(contentDatabaseId);
             lock (_history)
-                _history.Add(new SPJobHistory(Id, start, DateTime.UtcNow, SPRunningJobStatus.Succeeded, database));
-        }
-
-        private static DateTime Utc(XElement history, string name)
-        {
-            return XmlConvert.ToDateTime((string)history.Attribute(name), XmlDateTimeSerializationMode.Utc);
+                _history.Add(new SPJobHistory { StartTime = start, Status = SPRunningJobStatus.Succeeded, DatabaseName = database });
         }
     }
 }

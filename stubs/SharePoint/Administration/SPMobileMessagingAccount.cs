@@ -1,6 +1,6 @@
 // Stands in for SharePoint's SMS (Office Mobile Service) account of a web application
 // (Microsoft.SharePoint.MobileMessage.SPMobileMessagingAccount). Farm file, inside <WebApplication> or <CentralAdministration>:
-//   <SmsAccount ServiceName="..." ServiceUrl="https://sms.example/oms.asmx" UserId="..." Password="..."/>
+//   <SmsAccount ServiceUrl="https://sms.example/oms.asmx" UserId="..." Password="..."/>
 // An account is valid when its service URL is an absolute http(s) URL and it has a user id and a password.
 using System;
 using System.Xml.Linq;
@@ -11,13 +11,10 @@ namespace Microsoft.SharePoint.MobileMessage
     {
         internal SPMobileMessagingAccount(XElement element)
         {
-            ServiceName = (string)element.Attribute("ServiceName");
             ServiceUrl = (string)element.Attribute("ServiceUrl");
             UserId = (string)element.Attribute("UserId");
             Password = (string)element.Attribute("Password");
         }
-
-        public string ServiceName { get; set; }
 
         public string ServiceUrl { get; set; }
 

@@ -2,7 +2,6 @@
 // SPWebApplicationCollection, SPAdministrationWebApplication). The content service holds the farm's web applications;
 // Central Administration is the farm file's <CentralAdministration> (a web application: Id, Name, <AlternateUrl>, <SmsAccount>).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -29,33 +28,16 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public partial class SPWebApplicationCollection : IEnumerable<SPWebApplication>
+    public partial class SPWebApplicationCollection : SPBaseCollection<SPWebApplication>
     {
-        private readonly List<SPWebApplication> _list;
-
         internal SPWebApplicationCollection(List<SPWebApplication> list)
+            : base(list)
         {
-            _list = list;
-        }
-
-        public int Count
-        {
-            get { return _list.Count; }
         }
 
         public SPWebApplication this[Guid id]
         {
-            get { return _list.FirstOrDefault(w => w.Id == id); }
-        }
-
-        public IEnumerator<SPWebApplication> GetEnumerator()
-        {
-            return _list.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
+            get { return this.FirstOrDefault(w => w.Id == id); }
         }
     }
 

@@ -109,8 +109,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public void Update() => Update(true);
-
         void SaveProperties()
         {
             var stored = web?.alerts.FirstOrDefault(a => a.ID == ID);
@@ -118,21 +116,14 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public partial class SPAlertCollection : IEnumerable<SPAlert>
+    public partial class SPAlertCollection : SPBaseCollection<SPAlert>
     {
-        readonly List<SPAlert> list;
         readonly SPUser user;
-        internal SPAlertCollection(List<SPAlert> alerts, SPUser user) { list = alerts; this.user = user; }
-        List<SPAlert> All => list.Select(a => a.Copy()).ToList();
-        public int Count => list.Count;
-        public SPAlert this[int index] => All[index];
-        public SPAlert this[Guid id] => All.FirstOrDefault(a => a.ID == id) ?? throw new ArgumentException("The alert " + id + " does not exist.");
+        internal SPAlertCollection(List<SPAlert> alerts, SPUser user) : base(() => alerts.Select(a => a.Copy()).ToList()) { this.user = user; }
+        public SPAlert this[Guid id] => this.FirstOrDefault(a => a.ID == id) ?? throw new ArgumentException("The alert " + id + " does not exist.");
 
         /// <summary>A new alert of the collection's user, saved by its Update.</summary>
         public SPAlert Add() => new SPAlert { User = user ?? throw new SPException("Alerts are added through a user's alert collection.") };
-
-        public IEnumerator<SPAlert> GetEnumerator() => All.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class SPAlertTemplate
@@ -154,13 +145,8 @@ namespace Microsoft.SharePoint
         public string GetLocalizedXml(uint lcid) => localized.TryGetValue(lcid, out string xml) ? xml : Xml;
     }
 
-    public partial class SPAlertTemplateCollection : IEnumerable<SPAlertTemplate>
+    public partial class SPAlertTemplateCollection : SPBaseCollection<SPAlertTemplate>
     {
-        readonly List<SPAlertTemplate> list;
-        public SPAlertTemplateCollection(SPWebService webService) { list = (webService?.Farm ?? SPFarm.Local).AlertTemplates; }
-        public int Count => list.Count;
-        public SPAlertTemplate this[string name] => list.FirstOrDefault(t => t.Name == name);
-        public IEnumerator<SPAlertTemplate> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public SPAlertTemplateCollection(SPWebService webService) : base((webService?.Farm ?? SPFarm.Local).AlertTemplates) { }
     }
 }

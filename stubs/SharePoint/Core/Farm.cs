@@ -2,11 +2,10 @@
 // (Microsoft.SharePoint.Administration), and loads the farm's content from the farm file.
 // Farm file (see stubs/farm.xml): plain XML, scalars as attributes, web URLs server-relative ("/", "/sites/a"):
 //  <Farm CurrentUser="DOMAIN\login"> <FarmAdministrator Login=".."/> <AlertTemplate Name=".."> (template xml) </AlertTemplate> (Alert.cs)
-//   <WebApplication Id Name MaximumFileSize(MB)> <AlternateUrl Url Zone/> <ContentDatabase Id Name/>
+//   <WebApplication Id Name MaximumFileSize(MB)> <AlternateUrl Url/> <ContentDatabase Id Name/>
 //    <Site Id Url ContentDatabase LastContentModified> User*, Group*, RoleDefinition*, then the root <Web> (see Web.cs)
 // SPFarm.Local is loaded lazily from the file named by SHAREPOINT_FARM_FILE; SPFarm.Load(path) loads another one.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -66,13 +65,12 @@ namespace Microsoft.SharePoint.Administration
     {
         public Guid Id { get; private set; }
         public string Name { get; private set; }
-        public string DisplayName => Name;
         public int MaximumFileSize { get; set; }
         public SPFarm Farm { get; private set; }
         public SPAlternateUrlCollection AlternateUrls { get; private set; }
         public SPContentDatabaseCollection ContentDatabases { get; private set; }
         public SPSiteCollection Sites { get; private set; }
-        internal string BaseUrl => AlternateUrls.Count == 0 ? "http://localhost" : AlternateUrls[0].IncomingUrl.TrimEnd('/');
+        internal string BaseUrl => (AlternateUrls.FirstOrDefault()?.IncomingUrl ?? "http://localhost").TrimEnd('/');
 
         internal SPWebApplication(SPFarm farm, XElement e)
         {
@@ -80,10 +78,10 @@ namespace Microsoft.SharePoint.Administration
             Id = X.G(e, "Id");
             Name = X.S(e, "Name");
             MaximumFileSize = X.I(e, "MaximumFileSize", 50);
-            AlternateUrls = new SPAlternateUrlCollection(e.Elements("AlternateUrl").Select(a => new SPAlternateUrl(X.S(a, "Url"), X.E(a, "Zone", SPUrlZone.Default))));
-            ContentDatabases = new SPContentDatabaseCollection(e.Elements("ContentDatabase").Select(d => new SPContentDatabase { Id = X.G(d, "Id"), Name = X.S(d, "Name"), WebApplication = this }));
+            AlternateUrls = new SPAlternateUrlCollection(e.Elements("AlternateUrl").Select(a => new SPAlternateUrl { IncomingUrl = X.S(a, "Url") }));
+            ContentDatabases = new SPContentDatabaseCollection(e.Elements("ContentDatabase").Select(d => new SPContentDatabase { Id = X.G(d, "Id"), Name = X.S(d, "Name") }));
             Sites = new SPSiteCollection(new List<SPSite>());
-            foreach (var s in e.Elements("Site")) Sites.list.Add(new SPSite(this, s));
+            foreach (var s in e.Elements("Site")) Sites.All.Add(new SPSite(this, s));
             LoadAdministration(e);
         }
 
@@ -94,49 +92,29 @@ namespace Microsoft.SharePoint.Administration
     {
         public Guid Id { get; internal set; }
         public string Name { get; internal set; }
-        public SPWebApplication WebApplication { get; internal set; }
-        public SPSiteCollection Sites => new SPSiteCollection(WebApplication.Sites.list.Where(s => s.ContentDatabase == this).ToList());
     }
 
-    public partial class SPContentDatabaseCollection : IEnumerable<SPContentDatabase>
+    public partial class SPContentDatabaseCollection : SPBaseCollection<SPContentDatabase>
     {
-        readonly List<SPContentDatabase> list;
-        internal SPContentDatabaseCollection(IEnumerable<SPContentDatabase> items) { list = items.ToList(); }
-        public int Count => list.Count;
-        public SPContentDatabase this[Guid id] => list.FirstOrDefault(d => d.Id == id);
-        public IEnumerator<SPContentDatabase> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPContentDatabaseCollection(IEnumerable<SPContentDatabase> items) : base(items.ToList()) { }
+        public SPContentDatabase this[Guid id] => this.FirstOrDefault(d => d.Id == id);
     }
-
-    public enum SPUrlZone { Default, Intranet, Internet, Custom, Extranet }
 
     public partial class SPAlternateUrl
     {
-        public SPAlternateUrl(string url, SPUrlZone zone) { IncomingUrl = url; UrlZone = zone; }
-        public string IncomingUrl { get; private set; }
+        public string IncomingUrl { get; internal set; }
         public Uri Uri => new Uri(IncomingUrl);
-        public SPUrlZone UrlZone { get; private set; }
     }
 
-    public partial class SPAlternateUrlCollection : IEnumerable<SPAlternateUrl>
+    public partial class SPAlternateUrlCollection : SPBaseCollection<SPAlternateUrl>
     {
-        readonly List<SPAlternateUrl> list;
-        internal SPAlternateUrlCollection(IEnumerable<SPAlternateUrl> urls) { list = urls.ToList(); }
-        public int Count => list.Count;
-        public SPAlternateUrl this[int index] => list[index];
-        public IEnumerator<SPAlternateUrl> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPAlternateUrlCollection(IEnumerable<SPAlternateUrl> urls) : base(urls.ToList()) { }
     }
 
-    public partial class SPSiteCollection : IEnumerable<SPSite>
+    public partial class SPSiteCollection : SPBaseCollection<SPSite>
     {
-        internal readonly List<SPSite> list;
-        internal SPSiteCollection(List<SPSite> sites) { list = sites; }
-        public int Count => list.Count;
-        public SPSite this[int index] => list[index];
-        public SPSite this[string url] => list.FirstOrDefault(s => string.Equals(s.ServerRelativeUrl, url, StringComparison.OrdinalIgnoreCase) || string.Equals(s.Url, url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
-        public IEnumerator<SPSite> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPSiteCollection(List<SPSite> sites) : base(sites) { }
+        public SPSite this[int index] => All[index];
     }
 
     /// <summary>Reads the farm file's attributes.</summary>

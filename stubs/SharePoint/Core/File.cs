@@ -20,7 +20,6 @@ namespace Microsoft.SharePoint
     {
         public string DecodedUrl { get; private set; }
         public static SPResourcePath FromDecodedUrl(string decodedUrl) => new SPResourcePath { DecodedUrl = decodedUrl };
-        public override string ToString() => DecodedUrl;
     }
 
     public partial class SPFileCollectionAddParameters
@@ -45,20 +44,16 @@ namespace Microsoft.SharePoint
         public bool Exists => d != null && list.data.Contains(d);
         public string Name => path.Substring(path.LastIndexOf('/') + 1);
         public string Url => web.WebRelative(path);
-        public string ServerRelativeUrl => path;
         public bool InDocumentLibrary => list is SPDocumentLibrary;
         public SPFolder ParentFolder => new SPFolder(web, path.Substring(0, path.LastIndexOf('/')));
         public SPListItem Item => Exists ? new SPListItem(list, d) : null;
         public SPCheckOutStatus CheckOutStatus => d?.CheckedOutBy == null ? SPCheckOutStatus.None : SPCheckOutStatus.Online;
-        public SPUser CheckedOutBy => d?.CheckedOutBy == null ? null : web.Site.EnsureUser(d.CheckedOutBy);
         public int UIVersion => d.Current.Id;
         public string UIVersionLabel => ItemData.Label(UIVersion);
         public int MajorVersion => UIVersion / 512;
         public int MinorVersion => UIVersion % 512;
         public string CheckInComment => d.Current.Comment;
-        public long Length => d.Current.Content.Length;
         public SPFileVersionCollection Versions => new SPFileVersionCollection(this);
-        internal SPWeb Web => web;
 
         public Hashtable Properties
         {
@@ -172,33 +167,21 @@ namespace Microsoft.SharePoint
         public string VersionLabel => ItemData.Label(d.Id);
         public string CheckInComment => d.Comment;
         public string Url => "_vti_history/" + d.Id + "/" + file.Url;
-        public bool IsCurrentVersion => file.d.Current == d;
-        public long Size => d.Content.Length;
-        public DateTime Created => d.Values["Modified"] is DateTime t ? file.Web.RegionalSettings.TimeZone.LocalTimeToUTC(t) : DateTime.MinValue;
-        public SPUser CreatedBy => (file.Item.Fields.GetFieldByInternalName("Editor").GetFieldValue(d.Values["Editor"] as string) as SPFieldUserValue)?.User;
         public Hashtable Properties => new Hashtable { ["vti_filesize"] = d.Content.Length, ["vti_docstoreversion"] = d.DocStore };
-        public byte[] OpenBinary() => d.Content;
     }
 
     /// <summary>The file's earlier versions, oldest first (the current version is not among them).</summary>
-    public partial class SPFileVersionCollection : IEnumerable<SPFileVersion>
+    public partial class SPFileVersionCollection : SPBaseCollection<SPFileVersion>
     {
         readonly SPFile file;
-        internal SPFileVersionCollection(SPFile file) { this.file = file; }
-        List<SPFileVersion> All => file.d.Versions.Take(file.d.Versions.Count - 1).Select(v => new SPFileVersion(file, v)).ToList();
-        public int Count => file.d.Versions.Count - 1;
-        public SPFileVersion this[int index] => All[index];
-        public SPFileVersion GetVersionFromID(int versionId) => All.FirstOrDefault(v => v.ID == versionId);
-        public SPFileVersion GetVersionFromLabel(string versionLabel) => All.FirstOrDefault(v => v.VersionLabel == versionLabel);
+        internal SPFileVersionCollection(SPFile file) : base(() => file.d.Versions.Take(file.d.Versions.Count - 1).Select(v => new SPFileVersion(file, v)).ToList()) { this.file = file; }
+        public SPFileVersion GetVersionFromLabel(string versionLabel) => this.FirstOrDefault(v => v.VersionLabel == versionLabel);
 
         public void DeleteByID(int vid)
         {
             if (vid == file.UIVersion) throw new SPException("The current version cannot be deleted.");
             if (file.d.Versions.RemoveAll(v => v.Id == vid) == 0) throw new FileNotFoundException("There is no version " + vid + " of " + file.Url);
         }
-
-        public IEnumerator<SPFileVersion> GetEnumerator() => All.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class SPFolder
@@ -209,24 +192,18 @@ namespace Microsoft.SharePoint
         SPList List => web.ListAt(path);
         ItemData Data => List?.data.FirstOrDefault(d => d.IsFolder && string.Equals(d.Path, path, StringComparison.OrdinalIgnoreCase));
         public string ServerRelativeUrl => path;
-        public string Url => web.WebRelative(path);
-        public string Name => path.Substring(path.LastIndexOf('/') + 1);
         /// <summary>The web's root, a list's root folder or a folder item.</summary>
         public bool Exists => string.Equals(path, web.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase) || web.Lists.Any(l => string.Equals(l.RootPath, path, StringComparison.OrdinalIgnoreCase)) || Data != null;
         public SPListItem Item => Data == null ? null : new SPListItem(List, Data);
         public Guid ContainingDocumentLibrary => List is SPDocumentLibrary library ? library.ID : Guid.Empty;
-        public Guid ParentListId => List?.ID ?? Guid.Empty;
         public SPFileCollection Files => new SPFileCollection(web, this);
     }
 
-    public partial class SPFileCollection : IEnumerable<SPFile>
+    public partial class SPFileCollection : SPBaseCollection<SPFile>
     {
         readonly SPWeb web;
         readonly SPFolder folder;
-        internal SPFileCollection(SPWeb web, SPFolder folder) { this.web = web; this.folder = folder; }
-        List<SPFile> All => web.Lists.SelectMany(l => l.data.Where(d => d.IsFile && string.Equals(d.Dir, folder.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase)).Select(d => new SPFile(web, l, d, d.Path))).ToList();
-        public int Count => All.Count;
-        public SPFile this[int index] => All[index];
+        internal SPFileCollection(SPWeb web, SPFolder folder) : base(() => web.Lists.SelectMany(l => l.data.Where(d => d.IsFile && string.Equals(d.Dir, folder.ServerRelativeUrl, StringComparison.OrdinalIgnoreCase)).Select(d => new SPFile(web, l, d, d.Path))).ToList()) { this.web = web; this.folder = folder; }
 
         /// <summary>A new page made from the template, at a web-relative (or absolute) URL in an existing folder.</summary>
         public SPFile Add(string urlOfFile, SPTemplateFileType templateFileType)
@@ -280,8 +257,5 @@ namespace Microsoft.SharePoint
             }
             return item;
         }
-
-        public IEnumerator<SPFile> GetEnumerator() => All.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -23,9 +23,8 @@ namespace Microsoft.SharePoint
 
     public enum SPFileSystemObjectType { Invalid = -1, File = 0, Folder = 1, Web = 2 }
 
-    public partial class SPBuiltInFieldId
+    public static partial class SPBuiltInFieldId
     {
-        public static readonly Guid ID = new Guid("1d22ea11-1e32-424e-89ab-9fedbadb6ce1");
         public static readonly Guid Title = new Guid("fa564e0f-0c70-4ab9-b863-0177e6ddd247");
         public static readonly Guid Author = new Guid("1df5e554-ec7e-46a6-901d-d85a3881cb18");
         public static readonly Guid Editor = new Guid("d31655d1-1d5b-4511-95a1-7a09e9b75bf2");
@@ -79,7 +78,7 @@ namespace Microsoft.SharePoint
             return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
                 ["ID"] = id, ["FileDirRef"] = dir, ["FileLeafRef"] = leaf, ["FileRef"] = dir + "/" + leaf, ["FSObjType"] = folder ? 1 : 0,
-                ["ContentTypeId"] = folder ? "0x0120" : ContentTypes[0].Id.ToString()
+                ["ContentTypeId"] = folder ? "0x0120" : ContentTypes.First().Id.ToString()
             };
         }
 
@@ -256,16 +255,11 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public partial class SPListItemCollection : IEnumerable<SPListItem>
+    public partial class SPListItemCollection : SPBaseCollection<SPListItem>
     {
         readonly SPList list;
-        readonly List<SPListItem> items;
         internal SPListItemCollection(SPList list, IEnumerable<ItemData> data) : this(list, data.Select(d => new SPListItem(list, d))) { }
-        internal SPListItemCollection(SPList list, IEnumerable<SPListItem> items) { this.list = list; this.items = items.ToList(); }
-        public int Count => items.Count;
-        public SPListItem this[int index] => items[index];
-        public SPListItem GetItemById(int id) => list.GetItemById(id);
-        public SPListItem Add() => Add(list.RootPath, SPFileSystemObjectType.File, null);
+        internal SPListItemCollection(SPList list, IEnumerable<SPListItem> items) : base(items.ToList()) { this.list = list; }
 
         /// <summary>A new item (saved by its first update) in the folder; a folder takes the leaf name, an item is named by its id.</summary>
         public SPListItem Add(string folderUrl, SPFileSystemObjectType underlyingObjectType, string leafName)
@@ -277,8 +271,6 @@ namespace Microsoft.SharePoint
         }
 
         public SPListItem Add(SPResourcePath folderPath, SPFileSystemObjectType underlyingObjectType, SPResourcePath leafName) => Add(folderPath.DecodedUrl, underlyingObjectType, leafName?.DecodedUrl);
-        public IEnumerator<SPListItem> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class SPListItemVersion
@@ -304,17 +296,12 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public partial class SPListItemVersionCollection : IEnumerable<SPListItemVersion>
+    public partial class SPListItemVersionCollection : SPBaseCollection<SPListItemVersion>
     {
-        readonly SPListItem item;
-        internal SPListItemVersionCollection(SPListItem item) { this.item = item; }
-        List<SPListItemVersion> All => item.data == null ? new List<SPListItemVersion>() : Enumerable.Reverse(item.data.Versions).Select(d => new SPListItemVersion(item, d)).ToList();
-        public int Count => item.data?.Versions.Count ?? 0;
+        internal SPListItemVersionCollection(SPListItem item) : base(() => item.data == null ? new List<SPListItemVersion>() : Enumerable.Reverse(item.data.Versions).Select(d => new SPListItemVersion(item, d)).ToList()) { }
         public SPListItemVersion this[int index] => All[index];
-        public SPListItemVersion GetVersionFromID(int versionId) => All.FirstOrDefault(x => x.VersionId == versionId);
-        public SPListItemVersion GetVersionFromLabel(string versionLabel) => All.FirstOrDefault(x => x.VersionLabel == versionLabel);
-        public IEnumerator<SPListItemVersion> GetEnumerator() => All.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public SPListItemVersion GetVersionFromID(int versionId) => this.FirstOrDefault(x => x.VersionId == versionId);
+        public SPListItemVersion GetVersionFromLabel(string versionLabel) => this.FirstOrDefault(x => x.VersionLabel == versionLabel);
     }
 
     public partial class SPModerationInformation
@@ -336,13 +323,11 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>The item's attachments; additions and deletions are saved with the item.</summary>
-    public partial class SPAttachmentCollection : IEnumerable<string>
+    public partial class SPAttachmentCollection : SPBaseCollection<string>
     {
         readonly SPListItem item;
-        internal SPAttachmentCollection(SPListItem item) { this.item = item; }
-        public int Count => item.att.Count;
-        public string this[int index] => item.att.Keys.ElementAt(index);
-        public string UrlPrefix => item.Web.Url + "/" + item.Web.WebRelative(item.list.RootPath) + "/Attachments/" + item.ID + "/";
+        internal SPAttachmentCollection(SPListItem item) : base(() => item.att.Keys.ToList()) { this.item = item; }
+        public string this[int index] => All[index];
 
         public void Add(string leafName, byte[] data)
         {
@@ -357,15 +342,10 @@ namespace Microsoft.SharePoint
             if (!item.att.Remove(leafName)) throw new SPException("There is no attachment " + leafName);
             item.set.Add("Attachments");
         }
-
-        public IEnumerator<string> GetEnumerator() => item.att.Keys.ToList().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class SPFieldLookupValue
     {
-        public SPFieldLookupValue(int lookupId, string lookupValue) { LookupId = lookupId; LookupValue = lookupValue; }
-
         /// <summary>Parses "id;#text".</summary>
         public SPFieldLookupValue(string fieldValue)
         {

@@ -4,11 +4,10 @@
 //        EnableModeration EnableAttachments>
 //   <Field ID Name DisplayName Type="Text|Note|Number|Currency|Boolean|Choice|DateTime|Lookup|User|..." AppendOnly List ShowField .../>
 //     (SharePoint's own field schema; SchemaXml is the element as written)
-//   <ContentType Id="0x0100.." Name> <WorkflowAssociation .../> </ContentType>   <View Id Name MobileView> <Query>..</Query> </View>
+//   <ContentType Id="0x0100.."> <WorkflowAssociation .../> </ContentType>   <View Id MobileView> <Query>..</Query> </View>
 //   <Form Type="PAGE_DISPLAYFORM" Url="Lists/Tasks/DispForm.aspx"/>   <WorkflowAssociation .../> (Workflow.cs)
 //   <RoleAssignment .../>  <Item .../> (Item.cs)  <Alert .../> (Alert.cs)
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -56,9 +55,7 @@ namespace Microsoft.SharePoint
         public SPViewCollection Views { get; private set; }
         public SPFormCollection Forms { get; private set; }
         public SPWorkflowAssociationCollection WorkflowAssociations { get; private set; }
-        public SPFolder RootFolder => new SPFolder(ParentWeb, RootPath);
         public SPListItemCollection Items => new SPListItemCollection(this, data.Where(d => !d.IsFolder));
-        public SPListItemCollection Folders => new SPListItemCollection(this, data.Where(d => d.IsFolder));
         public int ItemCount => data.Count;
         internal string RootPath;
         internal List<ItemData> data = new List<ItemData>();
@@ -80,14 +77,14 @@ namespace Microsoft.SharePoint
             EnableAttachments = e.Attribute("EnableAttachments") == null ? BaseType != SPBaseType.DocumentLibrary : X.B(e, "EnableAttachments");
             Fields = new SPFieldCollection(BuiltInFields.Select(XElement.Parse).Concat(e.Elements("Field")).Select(f => SPField.Create(f, this)));
             var types = e.Elements("ContentType").ToList();
-            if (types.Count == 0) types.Add(BaseType == SPBaseType.DocumentLibrary ? new XElement("ContentType", new XAttribute("Id", "0x0101"), new XAttribute("Name", "Document")) : new XElement("ContentType", new XAttribute("Id", "0x01"), new XAttribute("Name", "Item")));
+            if (types.Count == 0) types.Add(BaseType == SPBaseType.DocumentLibrary ? new XElement("ContentType", new XAttribute("Id", "0x0101")) : new XElement("ContentType", new XAttribute("Id", "0x01")));
             ContentTypes = new SPContentTypeCollection(types.Select(c => new SPContentType(web, c)));
             Views = new SPViewCollection(e.Elements("View").Select(v => new SPView
             {
-                ID = X.G(v, "Id"), Title = X.S(v, "Name"), MobileView = X.B(v, "MobileView"), DefaultView = X.B(v, "DefaultView"),
+                ID = X.G(v, "Id"), MobileView = X.B(v, "MobileView"),
                 Query = v.Element("Query") == null ? "" : string.Concat(v.Element("Query").Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting)))
             }));
-            Forms = new SPFormCollection(e.Elements("Form").Select(f => new SPForm { Type = X.E(f, "Type", PAGETYPE.PAGE_DISPLAYFORM), Url = X.S(f, "Url"), ServerRelativeUrl = web.PathOf(X.S(f, "Url")) }));
+            Forms = new SPFormCollection(e.Elements("Form").Select(f => new SPForm { Type = X.E(f, "Type", PAGETYPE.PAGE_DISPLAYFORM), Url = X.S(f, "Url") }));
             WorkflowAssociations = new SPWorkflowAssociationCollection(web, e.Elements("WorkflowAssociation"));
             acl = LoadAcl(web.Site, e, false);
         }
@@ -199,7 +196,6 @@ namespace Microsoft.SharePoint
     {
         public Guid Id { get; private set; }
         public string InternalName { get; private set; }
-        public string StaticName { get; private set; }
         public string Title { get; set; }
         public string TypeAsString { get; private set; }
         public string SchemaXml { get; private set; }
@@ -218,7 +214,6 @@ namespace Microsoft.SharePoint
             f.schema = e;
             f.TypeAsString = type;
             f.InternalName = X.S(e, "Name");
-            f.StaticName = X.S(e, "StaticName") ?? f.InternalName;
             f.Title = X.S(e, "DisplayName") ?? f.InternalName;
             f.Id = X.G(e, "ID");
             f.SchemaXml = e.ToString(SaveOptions.DisableFormatting);
@@ -242,7 +237,6 @@ namespace Microsoft.SharePoint
     public partial class SPFieldMultiLineText : SPField
     {
         public bool AppendOnly => X.B(schema, "AppendOnly");
-        public bool RichText => X.B(schema, "RichText");
     }
 
     public partial class SPFieldNumber : SPField
@@ -315,20 +309,13 @@ namespace Microsoft.SharePoint
         public override object GetFieldValue(string value) => string.IsNullOrEmpty(value) ? null : new SPFieldUserValue(ParentList.ParentWeb, value);
     }
 
-    public partial class SPFieldCollection : IEnumerable<SPField>
+    public partial class SPFieldCollection : SPBaseCollection<SPField>
     {
-        readonly List<SPField> list;
-        internal SPFieldCollection(IEnumerable<SPField> fields) { list = fields.ToList(); }
-        public int Count => list.Count;
-        internal SPField Find(string name) => list.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase)) ?? list.FirstOrDefault(f => string.Equals(f.Title, name, StringComparison.OrdinalIgnoreCase));
-        public SPField this[int index] => list[index];
-        public SPField this[string displayName] => list.FirstOrDefault(f => f.Title == displayName) ?? throw new ArgumentException("No field with the display name " + displayName);
-        public SPField this[Guid id] => list.FirstOrDefault(f => f.Id == id) ?? throw new ArgumentException("No field with the id " + id);
-        public SPField GetFieldByInternalName(string name) => list.FirstOrDefault(f => f.InternalName == name) ?? throw new ArgumentException("No field with the internal name " + name);
-        public SPField GetField(string name) => Find(name) ?? list.FirstOrDefault(f => f.StaticName == name) ?? throw new ArgumentException("No field named " + name);
+        internal SPFieldCollection(IEnumerable<SPField> fields) : base(fields.ToList()) { }
+        internal SPField Find(string name) => this.FirstOrDefault(f => string.Equals(f.InternalName, name, StringComparison.OrdinalIgnoreCase)) ?? this.FirstOrDefault(f => string.Equals(f.Title, name, StringComparison.OrdinalIgnoreCase));
+        public SPField this[Guid id] => this.FirstOrDefault(f => f.Id == id) ?? throw new ArgumentException("No field with the id " + id);
+        public SPField GetFieldByInternalName(string name) => this.FirstOrDefault(f => f.InternalName == name) ?? throw new ArgumentException("No field with the internal name " + name);
         public bool ContainsField(string name) => Find(name) != null;
-        public IEnumerator<SPField> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial struct SPContentTypeId
@@ -347,63 +334,43 @@ namespace Microsoft.SharePoint
         internal SPContentType(SPWeb web, XElement e)
         {
             Id = new SPContentTypeId(X.S(e, "Id"));
-            Name = X.S(e, "Name");
             WorkflowAssociations = new SPWorkflowAssociationCollection(web, e.Elements("WorkflowAssociation"));
         }
 
         public SPContentTypeId Id { get; private set; }
-        public string Name { get; set; }
         public SPWorkflowAssociationCollection WorkflowAssociations { get; private set; }
     }
 
-    public partial class SPContentTypeCollection : IEnumerable<SPContentType>
+    public partial class SPContentTypeCollection : SPBaseCollection<SPContentType>
     {
-        readonly List<SPContentType> list;
-        internal SPContentTypeCollection(IEnumerable<SPContentType> types) { list = types.ToList(); }
-        public int Count => list.Count;
-        public SPContentType this[int index] => list[index];
-        public SPContentType this[string name] => list.FirstOrDefault(c => c.Name == name);
-        public SPContentType this[SPContentTypeId id] => list.FirstOrDefault(c => c.Id == id) ?? throw new ArgumentException("No content type with the id " + id);
-        public IEnumerator<SPContentType> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPContentTypeCollection(IEnumerable<SPContentType> types) : base(types.ToList()) { }
+        public SPContentType this[SPContentTypeId id] => this.FirstOrDefault(c => c.Id == id) ?? throw new ArgumentException("No content type with the id " + id);
     }
 
     public partial class SPView
     {
         public Guid ID { get; internal set; }
-        public string Title { get; internal set; }
         /// <summary>The view's CAML (Where, OrderBy, ...) without a Query element around it.</summary>
         public string Query { get; set; }
         public bool MobileView { get; internal set; }
-        public bool DefaultView { get; internal set; }
     }
 
-    public partial class SPViewCollection : IEnumerable<SPView>
+    public partial class SPViewCollection : SPBaseCollection<SPView>
     {
-        readonly List<SPView> list;
-        internal SPViewCollection(IEnumerable<SPView> views) { list = views.ToList(); }
-        public int Count => list.Count;
-        public SPView this[Guid id] => list.FirstOrDefault(v => v.ID == id) ?? throw new ArgumentException("No view with the id " + id);
-        public SPView this[string title] => list.FirstOrDefault(v => v.Title == title) ?? throw new ArgumentException("No view named " + title);
-        public IEnumerator<SPView> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPViewCollection(IEnumerable<SPView> views) : base(views.ToList()) { }
+        public SPView this[Guid id] => this.FirstOrDefault(v => v.ID == id) ?? throw new ArgumentException("No view with the id " + id);
     }
 
     public partial class SPForm
     {
         public PAGETYPE Type { get; internal set; }
         public string Url { get; internal set; }
-        public string ServerRelativeUrl { get; internal set; }
     }
 
-    public partial class SPFormCollection : IEnumerable<SPForm>
+    public partial class SPFormCollection : SPBaseCollection<SPForm>
     {
-        readonly List<SPForm> list;
-        internal SPFormCollection(IEnumerable<SPForm> forms) { list = forms.ToList(); }
-        public int Count => list.Count;
+        internal SPFormCollection(IEnumerable<SPForm> forms) : base(forms.ToList()) { }
         /// <summary>The list's form of that type; null when it has none.</summary>
-        public SPForm this[PAGETYPE type] => list.FirstOrDefault(f => f.Type == type);
-        public IEnumerator<SPForm> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public SPForm this[PAGETYPE type] => this.FirstOrDefault(f => f.Type == type);
     }
 }

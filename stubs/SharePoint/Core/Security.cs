@@ -2,7 +2,6 @@
 // assignments, securable objects with inheritance). Webs, lists and items inherit their parent's assignments until
 // inheritance is broken; in the farm file an element with <RoleAssignment> children (or Unique="true") has its own.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -26,48 +25,31 @@ namespace Microsoft.SharePoint
     public partial class SPPrincipal : SPMember
     {
         public string Name { get; internal set; }
-        internal SPSite site;
     }
 
     public partial class SPUser : SPPrincipal
     {
+        internal SPSite site;
         public string LoginName { get; internal set; }
         public string Email { get; internal set; }
         public bool IsDomainGroup { get; internal set; }
-        public bool IsSiteAdmin { get; internal set; }
         /// <summary>The user's own regional settings; null when the user has none.</summary>
         public SPRegionalSettings RegionalSettings { get; internal set; }
         public SPAlertCollection Alerts => new SPAlertCollection(site.webs.SelectMany(w => w.alerts).Where(a => a.User == this).ToList(), this);
-        public SPGroupCollection Groups => new SPGroupCollection(site.groups.Where(g => g.members.Contains(this)).ToList());
     }
 
-    public partial class SPGroup : SPPrincipal
+    public partial class SPGroup : SPPrincipal { }
+
+    public partial class SPUserCollection : SPBaseCollection<SPUser>
     {
-        internal List<SPUser> members = new List<SPUser>();
-        public SPUserCollection Users => new SPUserCollection(members);
+        internal SPUserCollection(List<SPUser> users) : base(users) { }
+        public SPUser GetByID(int id) => this.FirstOrDefault(u => u.ID == id) ?? throw new SPException("User cannot be found: " + id);
     }
 
-    public partial class SPUserCollection : IEnumerable<SPUser>
+    public partial class SPGroupCollection : SPBaseCollection<SPGroup>
     {
-        readonly List<SPUser> list;
-        internal SPUserCollection(List<SPUser> users) { list = users; }
-        public int Count => list.Count;
-        public SPUser this[int index] => list[index];
-        public SPUser this[string loginName] => list.FirstOrDefault(u => u.LoginName.Equals(loginName, StringComparison.OrdinalIgnoreCase)) ?? throw new SPException("User cannot be found: " + loginName);
-        public SPUser GetByID(int id) => list.FirstOrDefault(u => u.ID == id) ?? throw new SPException("User cannot be found: " + id);
-        public IEnumerator<SPUser> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class SPGroupCollection : IEnumerable<SPGroup>
-    {
-        readonly List<SPGroup> list;
-        internal SPGroupCollection(List<SPGroup> groups) { list = groups; }
-        public int Count => list.Count;
-        public SPGroup this[string name] => list.FirstOrDefault(g => g.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? throw new SPException("Group cannot be found: " + name);
-        public SPGroup GetByID(int id) => list.FirstOrDefault(g => g.ID == id) ?? throw new SPException("Group cannot be found: " + id);
-        public IEnumerator<SPGroup> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPGroupCollection(List<SPGroup> groups) : base(groups) { }
+        public SPGroup GetByID(int id) => this.FirstOrDefault(g => g.ID == id) ?? throw new SPException("Group cannot be found: " + id);
     }
 
     public partial class SPRoleDefinition
@@ -80,27 +62,18 @@ namespace Microsoft.SharePoint
         public bool Hidden { get; internal set; }
     }
 
-    public partial class SPRoleDefinitionCollection : IEnumerable<SPRoleDefinition>
+    public partial class SPRoleDefinitionCollection : SPBaseCollection<SPRoleDefinition>
     {
-        readonly List<SPRoleDefinition> list;
-        internal SPRoleDefinitionCollection(List<SPRoleDefinition> definitions) { list = definitions; }
-        public int Count => list.Count;
-        public SPRoleDefinition this[string name] => list.FirstOrDefault(r => r.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? throw new SPException("Role definition cannot be found: " + name);
-        public SPRoleDefinition GetById(int id) => list.FirstOrDefault(r => r.Id == id) ?? throw new SPException("Role definition cannot be found: " + id);
-        public IEnumerator<SPRoleDefinition> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPRoleDefinitionCollection(List<SPRoleDefinition> definitions) : base(definitions) { }
+        public SPRoleDefinition GetById(int id) => this.FirstOrDefault(r => r.Id == id) ?? throw new SPException("Role definition cannot be found: " + id);
     }
 
-    public partial class SPRoleDefinitionBindingCollection : IEnumerable<SPRoleDefinition>
+    public partial class SPRoleDefinitionBindingCollection : SPBaseCollection<SPRoleDefinition>
     {
-        internal readonly List<SPRoleDefinition> list;
-        internal SPRoleDefinitionBindingCollection(IEnumerable<SPRoleDefinition> definitions) { list = definitions.ToList(); }
-        public int Count => list.Count;
-        public bool Contains(SPRoleDefinition definition) => list.Any(r => r.Id == definition.Id);
-        public void Add(SPRoleDefinition definition) { if (!Contains(definition)) list.Add(definition); }
-        public void Remove(SPRoleDefinition definition) => list.RemoveAll(r => r.Id == definition.Id);
-        public IEnumerator<SPRoleDefinition> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPRoleDefinitionBindingCollection(IEnumerable<SPRoleDefinition> definitions) : base(definitions.ToList()) { }
+        public bool Contains(SPRoleDefinition definition) => this.Any(r => r.Id == definition.Id);
+        public void Add(SPRoleDefinition definition) { if (!Contains(definition)) All.Add(definition); }
+        public void Remove(SPRoleDefinition definition) => All.RemoveAll(r => r.Id == definition.Id);
     }
 
     /// <summary>A principal's roles on a securable object; changes to the bindings are saved by Update (or by adding it).</summary>
@@ -121,14 +94,10 @@ namespace Microsoft.SharePoint
         internal SPRoleAssignment Copy() => new SPRoleAssignment(Member) { RoleDefinitionBindings = new SPRoleDefinitionBindingCollection(RoleDefinitionBindings) };
     }
 
-    public partial class SPRoleAssignmentCollection : IEnumerable<SPRoleAssignment>
+    public partial class SPRoleAssignmentCollection : SPBaseCollection<SPRoleAssignment>
     {
         readonly SPSecurableObject owner;
-        internal SPRoleAssignmentCollection(SPSecurableObject owner) { this.owner = owner; }
-        List<SPRoleAssignment> Current => owner.Effective.Select(a => { var c = a.Copy(); c.owner = owner; return c; }).ToList();
-        public int Count => owner.Effective.Count;
-        public SPRoleAssignment this[int index] => Current[index];
-        public SPRoleAssignment GetAssignmentByPrincipal(SPPrincipal principal) => Current.FirstOrDefault(a => a.Member.ID == principal.ID) ?? throw new ArgumentException("No assignment for " + principal.Name);
+        internal SPRoleAssignmentCollection(SPSecurableObject owner) : base(() => owner.Effective.Select(a => { var c = a.Copy(); c.owner = owner; return c; }).ToList()) { this.owner = owner; }
 
         /// <summary>Adds the assignment, or merges its roles into the principal's existing one.</summary>
         public void Add(SPRoleAssignment assignment)
@@ -139,8 +108,6 @@ namespace Microsoft.SharePoint
         }
 
         public void Remove(SPPrincipal principal) => owner.Own().RemoveAll(a => a.Member.ID == principal.ID);
-        public IEnumerator<SPRoleAssignment> GetEnumerator() => Current.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     /// <summary>Holds an object's own role assignments (null while it inherits them).</summary>

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Microsoft.SharePoint.Utilities
 {
-    public partial class SPHttpUtility
+    public static partial class SPHttpUtility
     {
         /// <summary>Percent-encodes what may not stand in a URL path ('#' too unless allowed, non-ASCII as UTF-8 when asked).</summary>
         public static string UrlPathEncode(string urlToEncode, bool allowHashParameter, bool encodeUnicode)
@@ -29,7 +29,7 @@ namespace Microsoft.SharePoint.Utilities
 
 namespace Microsoft.SharePoint.MobileMessage
 {
-    public partial class SPMobileUtility
+    public static partial class SPMobileUtility
     {
         /// <summary>The mobile pages' path under the current web.</summary>
         public static string GetApplicationPath() => (SPContext.Current?.Web.ServerRelativeUrl.TrimEnd('/') ?? "") + "/_layouts/mobile/";

@@ -1,12 +1,11 @@
 // Stands in for SharePoint's request context, site collections and webs (Microsoft.SharePoint: SPContext, SPSite, SPWeb),
 // regional settings and time zones. Farm file, inside <Site>:
-//  <User Id Login Name Email MobilePhone IsDomainGroup IsSiteAdmin> <RegionalSettings .../> </User>
-//  <Group Id Name> <Member Login=".."/> </Group>   <RoleDefinition Id Name Type(SPRoleType) Order Description Hidden/>
-//  <Web Id Url Title Template Language Created> <RegionalSettings TimeZone="(TimeZoneInfo id)" LocaleId/>
+//  <User Id Login Name Email MobilePhone IsDomainGroup> <RegionalSettings .../> </User>
+//  <Group Id Name/>   <RoleDefinition Id Name Type(SPRoleType) Order Description Hidden/>
+//  <Web Id Url Title Template Language> <RegionalSettings TimeZone="(TimeZoneInfo id)"/>
 //   <RoleAssignment Principal="(login or group name)" Roles="Read;Contribute"/> (none: inherits from the parent web)
 //   <ContentType .../> <List .../> (see List.cs) <Web ...> (sub-webs) </Web>
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -37,7 +36,7 @@ namespace Microsoft.SharePoint
                 if (http == null || farm == null) return null;
                 if (http.Items["SPContext"] is SPContext cached && cached.Site.WebApplication.Farm == farm) return cached;
                 string path = Uri.UnescapeDataString(http.Request.RawUrl.Split('?')[0]), authority = http.Request.Url.Authority;
-                var site = farm.WebApplications.SelectMany(w => w.Sites.list).Where(s => SPSite.Under(path, s.ServerRelativeUrl))
+                var site = farm.WebApplications.SelectMany(w => w.Sites).Where(s => SPSite.Under(path, s.ServerRelativeUrl))
                     .OrderByDescending(s => s.WebApplication.AlternateUrls.Any(u => string.Equals(u.Uri.Authority, authority, StringComparison.OrdinalIgnoreCase)))
                     .ThenByDescending(s => s.ServerRelativeUrl.Length).FirstOrDefault();
                 if (site == null) return null;
@@ -80,14 +79,10 @@ namespace Microsoft.SharePoint
             users = e.Elements("User").Select(u => new SPUser
             {
                 ID = X.I(u, "Id", 0), LoginName = X.S(u, "Login"), Name = X.S(u, "Name") ?? X.S(u, "Login"), Email = X.S(u, "Email") ?? "",
-                IsDomainGroup = X.B(u, "IsDomainGroup"), IsSiteAdmin = X.B(u, "IsSiteAdmin"), site = this,
+                IsDomainGroup = X.B(u, "IsDomainGroup"), site = this,
                 RegionalSettings = u.Element("RegionalSettings") == null ? null : new SPRegionalSettings(u.Element("RegionalSettings"))
             }).ToList();
-            groups = e.Elements("Group").Select(g => new SPGroup
-            {
-                ID = X.I(g, "Id", 0), Name = X.S(g, "Name"), site = this,
-                members = g.Elements("Member").Select(m => users.First(u => u.LoginName.Equals(X.S(m, "Login"), StringComparison.OrdinalIgnoreCase))).ToList()
-            }).ToList();
+            groups = e.Elements("Group").Select(g => new SPGroup { ID = X.I(g, "Id", 0), Name = X.S(g, "Name") }).ToList();
             roleDefinitions = e.Elements("RoleDefinition").Select(r => new SPRoleDefinition
             {
                 Id = X.I(r, "Id", 0), Name = X.S(r, "Name"), Type = X.E(r, "Type", SPRoleType.None), Order = X.I(r, "Order", 0),
@@ -158,13 +153,10 @@ namespace Microsoft.SharePoint
         public string WebTemplate { get; private set; }
         public short Configuration { get; private set; }
         public uint Language { get; private set; }
-        public DateTime Created { get; private set; }
         public bool AllowUnsafeUpdates { get; set; }
         public SPListCollection Lists { get; private set; }
-        public SPWebCollection Webs => new SPWebCollection(Site.webs.Where(w => w.ParentWeb == this).ToList());
         public SPUser CurrentUser => Site.EnsureUser(Site.WebApplication.Farm.CurrentUserLogin);
         public SPUserCollection AllUsers => new SPUserCollection(Site.users);
-        public SPUserCollection SiteUsers => AllUsers;
         public SPGroupCollection SiteGroups => new SPGroupCollection(Site.groups);
         public SPRoleDefinitionCollection RoleDefinitions => new SPRoleDefinitionCollection(Site.roleDefinitions);
         public SPList SiteUserInfoList => Site.userInfoList;
@@ -188,13 +180,12 @@ namespace Microsoft.SharePoint
             WebTemplate = template[0];
             Configuration = template.Length > 1 ? short.Parse(template[1]) : (short)0;
             Language = (uint)X.I(e, "Language", 1033);
-            Created = X.D(e, "Created", DateTime.UtcNow);
             if (e.Element("RegionalSettings") != null) regionalSettings = new SPRegionalSettings(e.Element("RegionalSettings"));
             acl = LoadAcl(site, e, parent == null);
             ContentTypes = new SPContentTypeCollection(e.Elements("ContentType").Select(c => new SPContentType(this, c)));
             Lists = new SPListCollection(this);
-            foreach (var l in e.Elements("List")) Lists.list.Add(X.S(l, "Type") == "DocumentLibrary" ? new SPDocumentLibrary(this, l) : new SPList(this, l));
-            foreach (var l in Lists.list) l.LoadItems();
+            foreach (var l in e.Elements("List")) Lists.All.Add(X.S(l, "Type") == "DocumentLibrary" ? new SPDocumentLibrary(this, l) : new SPList(this, l));
+            foreach (var l in Lists) l.LoadItems();
             foreach (var w in e.Elements("Web")) new SPWeb(site, this, w);
         }
 
@@ -212,7 +203,7 @@ namespace Microsoft.SharePoint
 
         internal string WebRelative(string path) => path.Substring(ServerRelativeUrl.TrimEnd('/').Length).TrimStart('/');
 
-        internal SPList ListAt(string path) => Lists.list.Where(l => SPSite.Under(path, l.RootPath) && l.RootPath != ServerRelativeUrl).OrderByDescending(l => l.RootPath.Length).FirstOrDefault();
+        internal SPList ListAt(string path) => Lists.Where(l => SPSite.Under(path, l.RootPath) && l.RootPath != ServerRelativeUrl).OrderByDescending(l => l.RootPath.Length).FirstOrDefault();
 
         public SPFile GetFile(string url)
         {
@@ -229,49 +220,35 @@ namespace Microsoft.SharePoint
         public void Dispose() => AllowUnsafeUpdates = false;
     }
 
-    public partial class SPWebCollection : IEnumerable<SPWeb>
+    public partial class SPWebCollection : SPBaseCollection<SPWeb>
     {
-        readonly List<SPWeb> list;
-        internal SPWebCollection(List<SPWeb> webs) { list = webs; }
-        public int Count => list.Count;
-        public SPWeb this[int index] => list[index];
-        public IEnumerator<SPWeb> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SPWebCollection(List<SPWeb> webs) : base(webs) { }
     }
 
-    public partial class SPListCollection : IEnumerable<SPList>
+    public partial class SPListCollection : SPBaseCollection<SPList>
     {
-        internal readonly List<SPList> list = new List<SPList>();
         readonly SPWeb web;
-        internal SPListCollection(SPWeb web) { this.web = web; }
-        public int Count => list.Count;
-        public SPList this[Guid id] => list.FirstOrDefault(l => l.ID == id) ?? throw new SPException("List does not exist: " + id + " in " + web.Url);
-        public SPList this[string title] => list.FirstOrDefault(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("List does not exist: " + title);
+        internal SPListCollection(SPWeb web) : base(new List<SPList>()) { this.web = web; }
+        public SPList this[Guid id] => this.FirstOrDefault(l => l.ID == id) ?? throw new SPException("List does not exist: " + id + " in " + web.Url);
         public SPList GetList(Guid id, bool fetchMetadata) => this[id];
         public SPList GetList(Guid id, bool fetchMetadata, bool fetchSecurityData) => this[id];
-        public IEnumerator<SPList> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class SPRegionalSettings
     {
         internal static readonly SPRegionalSettings Utc = new SPRegionalSettings(new XElement("RegionalSettings"));
         public SPTimeZone TimeZone { get; private set; }
-        public uint LocaleId { get; private set; }
 
         internal SPRegionalSettings(XElement e)
         {
-            LocaleId = (uint)X.I(e, "LocaleId", 1033);
-            TimeZone = new SPTimeZone(X.S(e, "TimeZone") == null ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(X.S(e, "TimeZone")), (ushort)X.I(e, "TimeZoneId", 0));
+            TimeZone = new SPTimeZone(X.S(e, "TimeZone") == null ? TimeZoneInfo.Utc : TimeZoneInfo.FindSystemTimeZoneById(X.S(e, "TimeZone")));
         }
     }
 
     public partial class SPTimeZone
     {
         readonly TimeZoneInfo zone;
-        internal SPTimeZone(TimeZoneInfo zone, ushort id) { this.zone = zone; ID = id; }
-        public ushort ID { get; private set; }
-        public string Description => zone.DisplayName;
+        internal SPTimeZone(TimeZoneInfo zone) { this.zone = zone; }
         public DateTime UTCToLocalTime(DateTime date) => DateTime.SpecifyKind(TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date, DateTimeKind.Utc), zone), DateTimeKind.Unspecified);
 
         public DateTime LocalTimeToUTC(DateTime date)

@@ -1,7 +1,6 @@
 // Stands in for SharePoint's workflow associations (Microsoft.SharePoint.Workflow). Farm file, inside <List> or <ContentType>:
 //  <WorkflowAssociation Id BaseId Name Description InstantiationUrl> <AssociationData>text</AssociationData> </WorkflowAssociation>
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -19,32 +18,26 @@ namespace Microsoft.SharePoint.Workflow
         public string AssociationData { get; set; }
     }
 
-    public partial class SPWorkflowAssociationCollection : IEnumerable<SPWorkflowAssociation>
+    public partial class SPWorkflowAssociationCollection : SPBaseCollection<SPWorkflowAssociation>
     {
         readonly SPWeb web;
-        readonly List<SPWorkflowAssociation> list;
 
-        internal SPWorkflowAssociationCollection(SPWeb web, IEnumerable<XElement> associations)
+        internal SPWorkflowAssociationCollection(SPWeb web, IEnumerable<XElement> associations) : base(associations.Select(a => new SPWorkflowAssociation
+        {
+            Id = X.G(a, "Id"), BaseId = X.G(a, "BaseId"), Name = X.S(a, "Name"), Description = X.S(a, "Description") ?? "",
+            InstantiationUrl = X.S(a, "InstantiationUrl"), AssociationData = a.Element("AssociationData")?.Value
+        }).ToList())
         {
             this.web = web;
-            list = associations.Select(a => new SPWorkflowAssociation
-            {
-                Id = X.G(a, "Id"), BaseId = X.G(a, "BaseId"), Name = X.S(a, "Name"), Description = X.S(a, "Description") ?? "",
-                InstantiationUrl = X.S(a, "InstantiationUrl"), AssociationData = a.Element("AssociationData")?.Value
-            }).ToList();
         }
 
-        public int Count => list.Count;
-        public SPWorkflowAssociation this[Guid id] => list.FirstOrDefault(a => a.Id == id) ?? throw new ArgumentException("No workflow association with the id " + id);
+        public SPWorkflowAssociation this[Guid id] => this.FirstOrDefault(a => a.Id == id) ?? throw new ArgumentException("No workflow association with the id " + id);
 
         /// <summary>The associations as WorkflowTemplates xml, instantiation URLs made absolute (an association without one fails with NullReferenceException).</summary>
-        public string SoapXml => new XElement("WorkflowTemplates", list.Select(a => new XElement("WorkflowTemplate",
+        public string SoapXml => new XElement("WorkflowTemplates", this.Select(a => new XElement("WorkflowTemplate",
             new XAttribute("Name", a.Name), new XAttribute("Description", a.Description),
             new XAttribute("InstantiationUrl", web.Url + "/" + a.InstantiationUrl.TrimStart('/')),
             new XElement("WorkflowTemplateIdSet", new XAttribute("TemplateId", a.Id), new XAttribute("BaseId", a.BaseId)),
             string.IsNullOrEmpty(a.AssociationData) ? null : new XElement("AssociationData", new XElement("string", a.AssociationData))))).ToString(SaveOptions.DisableFormatting);
-
-        public IEnumerator<SPWorkflowAssociation> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

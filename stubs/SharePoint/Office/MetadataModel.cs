@@ -3,7 +3,7 @@
 //   <LobSystem Name="Crm"> <LobSystemInstance Name="CrmInstance"/>
 //     <Entity Name="Customer" Title="Name">  (Title: the column always shown in the picker)
 //       <Field Name="Id" Type="System.Int32" Identifier="true" DisplayName="Id" LocalizedDisplayName="..." ShowInPicker="true"/>
-//       <Finder> <Filter Name="name" Field="Name" Type="Wildcard|Equals|NotEquals|LessThan|..." Default="..."/> </Finder>
+//       <Finder> <Filter Field="Name" Type="Wildcard|Equals|NotEquals|LessThan|..." Default="..."/> </Finder>
 //       <Row Id="1" Name="Contoso"/>  (one attribute per field)
 //     </Entity> </LobSystem>
 using System;
@@ -71,7 +71,6 @@ namespace Microsoft.Office.Server.ApplicationRegistry.MetadataModel
 
         internal Entity(XElement element)
         {
-            Name = (string)element.Attribute("Name");
             if (element.Attribute("Title") != null)
                 _properties["Title"] = (string)element.Attribute("Title");
             foreach (var f in element.Elements("Field"))
@@ -79,8 +78,6 @@ namespace Microsoft.Office.Server.ApplicationRegistry.MetadataModel
             _finder = element.Element("Finder");
             _rows = element.Elements("Row").Select(r => _view.Fields.ToDictionary(f => f.Name, f => f.TypeDescriptor.Parse((string)r.Attribute(f.Name)))).ToList();
         }
-
-        public string Name { get; private set; }
 
         public Dictionary<string, object> GetProperties()
         {
@@ -107,7 +104,8 @@ namespace Microsoft.Office.Server.ApplicationRegistry.MetadataModel
                 var type = (string)e.Attribute("Type");
                 var field = Field((string)e.Attribute("Field"));
                 ComparisonFilter filter = type == "Wildcard" ? new WildcardFilter() : new ComparisonFilter((ComparisonFilter.Comparator)Enum.Parse(typeof(ComparisonFilter.Comparator), type));
-                filter.Init((string)e.Attribute("Name"), field.Name, field.TypeDescriptor.Type);
+                filter.FieldName = field.Name;
+                filter.ValueType = field.TypeDescriptor.Type;
                 filter.Value = field.TypeDescriptor.Parse((string)e.Attribute("Default"));
                 filters.Add(filter);
             }
@@ -163,7 +161,7 @@ namespace Microsoft.Office.Server.ApplicationRegistry.MetadataModel
             DefaultDisplayName = (string)element.Attribute("DisplayName") ?? Name;
             LocalizedDisplayName = (string)element.Attribute("LocalizedDisplayName");
             IsIdentifier = (bool?)element.Attribute("Identifier") ?? false;
-            TypeDescriptor = new TypeDescriptor(Name, Type.GetType((string)element.Attribute("Type") ?? "System.String", true), element);
+            TypeDescriptor = new TypeDescriptor(Type.GetType((string)element.Attribute("Type") ?? "System.String", true), element);
         }
 
         public string Name { get; private set; }
@@ -186,21 +184,13 @@ namespace Microsoft.Office.Server.ApplicationRegistry.MetadataModel
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
-        internal TypeDescriptor(string name, Type type, XElement field)
+        internal TypeDescriptor(Type type, XElement field)
         {
-            Name = name;
             Type = type;
             if (field.Attribute("ShowInPicker") != null)
                 _properties["ShowInPicker"] = (bool)field.Attribute("ShowInPicker");
             if (field.Attribute("Format") != null)
                 _properties["Format"] = (string)field.Attribute("Format");
-        }
-
-        public string Name { get; private set; }
-
-        public string TypeName
-        {
-            get { return Type.FullName; }
         }
 
         internal Type Type { get; private set; }

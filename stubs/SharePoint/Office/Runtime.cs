@@ -13,18 +13,9 @@ namespace Microsoft.Office.Server.ApplicationRegistry.Runtime
 {
     public abstract class FilterBase
     {
-        public string Name { get; private set; }
+        internal string FieldName { get; set; }
 
-        internal string FieldName { get; private set; }
-
-        internal Type ValueType { get; private set; }
-
-        internal void Init(string name, string fieldName, Type valueType)
-        {
-            Name = name;
-            FieldName = fieldName;
-            ValueType = valueType;
-        }
+        internal Type ValueType { get; set; }
 
         internal abstract bool Matches(Dictionary<string, object> row);
     }
