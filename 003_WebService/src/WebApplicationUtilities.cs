@@ -30,7 +30,6 @@ public static class WebApplicationUtilities
         SPSiteCollection sites = SPWebService.ContentService.WebApplications[webAppId].Sites;
         List<SiteCollection> siteCollections = new List<SiteCollection>();
         List<string> exceptions = new List<string>();
-        offset = Math.Max(offset, 0);
         for (int i = offset; i < sites.Count && i - offset < count; i++)
         {
             try
