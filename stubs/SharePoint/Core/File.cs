@@ -125,8 +125,8 @@ namespace Microsoft.SharePoint
         void Renumber(int id)
         {
             d.Current.Id = id;
-            SetCurrent("_UIVersion", id);
-            SetCurrent("_UIVersionString", ItemData.Label(id));
+            ItemData.Number(d.Current.Values, id);
+            ItemData.Number(d.Values, id);
         }
 
         void SetCurrent(string key, object value)
@@ -147,12 +147,10 @@ namespace Microsoft.SharePoint
                 values["Editor"] = list.Normalize("Editor", web.CurrentUser.ID);
                 values["Modified"] = web.Now;
                 if (status.HasValue && list.EnableModeration) values["_ModerationStatus"] = (int)status.Value;
-                values["_UIVersion"] = id;
-                values["_UIVersionString"] = ItemData.Label(id);
+                ItemData.Number(values, id);
                 d.Values = values;
                 var version = new VersionData { Id = id, Values = ItemData.Copy(values), Content = d.Content, Comment = comment ?? "", DocStore = ++d.DocStore };
-                if (overwrite) d.Versions[d.Versions.Count - 1] = version;
-                else d.Versions.Add(version);
+                d.Keep(version, overwrite);
                 web.Site.LastContentModifiedDate = DateTime.UtcNow;
             }
         }
@@ -240,7 +238,7 @@ namespace Microsoft.SharePoint
                 if (existing.CheckedOutBy == null)
                 {
                     var f = new SPFile(web, library, existing, path);
-                    f.Save(library.EnableMinorVersions ? f.UIVersion + 1 : (f.MajorVersion + 1) * 512, comment, library.EnableMinorVersions ? SPModerationStatusType.Draft : library.EnableModeration ? SPModerationStatusType.Pending : SPModerationStatusType.Approved);
+                    f.Save(library.NextVersion(f.UIVersion, true), comment, library.EnableMinorVersions ? SPModerationStatusType.Draft : library.EnableModeration ? SPModerationStatusType.Pending : SPModerationStatusType.Approved);
                 }
                 item = new SPListItem(library, existing);
             }

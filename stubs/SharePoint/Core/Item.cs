@@ -53,6 +53,19 @@ namespace Microsoft.SharePoint
         public bool IsFile => IsLibrary && !IsFolder;
         public static Dictionary<string, object> Copy(Dictionary<string, object> values) => new Dictionary<string, object>(values, StringComparer.OrdinalIgnoreCase);
         public static string Label(int id) => id / 512 + "." + id % 512;
+
+        public static void Number(Dictionary<string, object> values, int id)
+        {
+            values["_UIVersion"] = id;
+            values["_UIVersionString"] = Label(id);
+        }
+
+        /// <summary>Adds the version, or puts it in place of the current one.</summary>
+        public void Keep(VersionData version, bool overwrite)
+        {
+            if (overwrite) Versions[Versions.Count - 1] = version;
+            else Versions.Add(version);
+        }
     }
 
     internal sealed class VersionData
@@ -71,6 +84,9 @@ namespace Microsoft.SharePoint
             var field = Fields.Find(name);
             return field == null ? value : field.Normalize(value);
         }
+
+        /// <summary>The version after id: a minor one for a library's file when the list keeps minor versions, else the next major.</summary>
+        internal int NextVersion(int id, bool file) => file && EnableMinorVersions ? id + 1 : (id / 512 + 1) * 512;
 
         internal Dictionary<string, object> NewValues(int id, string dir, string leaf, bool folder)
         {
@@ -101,9 +117,8 @@ namespace Microsoft.SharePoint
                 if (EnableModeration && !vals.ContainsKey("_ModerationStatus")) vals["_ModerationStatus"] = 0;
                 string label = X.S(v, "Label");
                 int vid = label != null ? int.Parse(label.Split('.')[0]) * 512 + int.Parse(label.Split('.')[1])
-                    : d.Versions.Count == 0 ? (d.IsLibrary && EnableMinorVersions ? 1 : 512) : (d.Current.Id / 512 + 1) * 512;
-                vals["_UIVersion"] = vid;
-                vals["_UIVersionString"] = ItemData.Label(vid);
+                    : d.Versions.Count == 0 ? NextVersion(0, d.IsLibrary) : NextVersion(d.Current.Id, false);
+                ItemData.Number(vals, vid);
                 if (!EnableVersioning) d.Versions.Clear();
                 d.Versions.Add(new VersionData { Id = vid, Values = vals, Content = Encoding.UTF8.GetBytes(X.S(v, "Content") ?? ""), Comment = X.S(v, "Comment") ?? "", DocStore = ++d.DocStore });
             }
@@ -239,16 +254,13 @@ namespace Microsoft.SharePoint
                     return;
                 }
                 var current = isNew ? null : data.Current;
-                int id = current == null ? (data.IsLibrary && list.EnableMinorVersions ? 1 : 512)
-                    : newVersion && list.EnableVersioning && !moderationOnly ? (data.IsLibrary && list.EnableMinorVersions ? current.Id + 1 : (current.Id / 512 + 1) * 512) : current.Id;
-                v["_UIVersion"] = id;
-                v["_UIVersionString"] = ItemData.Label(id);
+                int id = current == null ? list.NextVersion(0, data.IsLibrary) : newVersion && list.EnableVersioning && !moderationOnly ? list.NextVersion(current.Id, data.IsLibrary) : current.Id;
+                ItemData.Number(v, id);
                 data.Values = ItemData.Copy(v);
                 data.Attachments = new Dictionary<string, byte[]>(att, StringComparer.OrdinalIgnoreCase);
                 bool overwrite = current != null && current.Id == id;
                 var version = new VersionData { Id = id, Values = ItemData.Copy(v), Content = overwrite ? current.Content : data.Content, Comment = overwrite ? current.Comment : pendingComment ?? "", DocStore = overwrite ? current.DocStore : ++data.DocStore };
-                if (overwrite) data.Versions[data.Versions.Count - 1] = version;
-                else data.Versions.Add(version);
+                data.Keep(version, overwrite);
                 set.Clear();
                 web.Site.LastContentModifiedDate = DateTime.UtcNow;
             }
