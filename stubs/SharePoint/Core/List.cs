@@ -112,20 +112,13 @@ namespace Microsoft.SharePoint
             var where = q.Element("Where")?.Elements().FirstOrDefault();
             bool recursive = (query.ViewAttributes ?? "").Contains("Recursive");
             var items = data.Where(d => recursive || string.Equals(d.Dir, RootPath, StringComparison.OrdinalIgnoreCase)).Select(d => new SPListItem(this, d))
-                .Where(i => where == null || Caml.Matches(where, i)).ToList();
-            var order = q.Element("OrderBy")?.Elements("FieldRef").ToList() ?? new List<XElement>();
-            var sorted = items.Select((item, index) => (item, index)).ToList();
-            sorted.Sort((a, b) =>
+                .Where(i => where == null || Caml.Matches(where, i)).OrderBy(i => 0);
+            var compare = Comparer<object>.Create(Caml.Compare);
+            foreach (var o in q.Elements("OrderBy").Elements("FieldRef"))
             {
-                foreach (var o in order)
-                {
-                    string name = (string)o.Attribute("Name");
-                    int c = Caml.Compare(a.item.Raw(name), b.item.Raw(name)) * (string.Equals((string)o.Attribute("Ascending"), "FALSE", StringComparison.OrdinalIgnoreCase) ? -1 : 1);
-                    if (c != 0) return c;
-                }
-                return a.index.CompareTo(b.index);
-            });
-            items = sorted.Select(x => x.item).ToList();
+                string name = (string)o.Attribute("Name");
+                items = string.Equals((string)o.Attribute("Ascending"), "FALSE", StringComparison.OrdinalIgnoreCase) ? items.ThenByDescending(i => i.Raw(name), compare) : items.ThenBy(i => i.Raw(name), compare);
+            }
             return new SPListItemCollection(this, items.Take(query.RowLimit == 0 ? int.MaxValue : (int)query.RowLimit));
         }
     }
