@@ -70,7 +70,7 @@ namespace Microsoft.SharePoint.Administration
         public SPAlternateUrlCollection AlternateUrls { get; private set; }
         public SPContentDatabaseCollection ContentDatabases { get; private set; }
         public SPSiteCollection Sites { get; private set; }
-        internal string BaseUrl => (AlternateUrls.FirstOrDefault()?.IncomingUrl ?? "http://localhost").TrimEnd('/');
+        internal string UrlOf(string serverRelativeUrl) => (AlternateUrls.FirstOrDefault()?.IncomingUrl ?? "http://localhost").TrimEnd('/') + (serverRelativeUrl == "/" ? "" : serverRelativeUrl);
 
         internal SPWebApplication(SPFarm farm, XElement e)
         {

@@ -55,7 +55,7 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get; private set; }
         public SPContentDatabase ContentDatabase { get; private set; }
         public DateTime LastContentModifiedDate { get; internal set; }
-        public string Url => WebApplication.BaseUrl + (ServerRelativeUrl == "/" ? "" : ServerRelativeUrl);
+        public string Url => WebApplication.UrlOf(ServerRelativeUrl);
         public string Protocol => new Uri(Url).Scheme + ":";
         public string HostName => new Uri(Url).Host;
         public int Port => new Uri(Url).Port;
@@ -147,7 +147,7 @@ namespace Microsoft.SharePoint
         public Guid ID { get; private set; }
         public string Title { get; set; }
         public string ServerRelativeUrl { get; private set; }
-        public string Url => Site.WebApplication.BaseUrl + (ServerRelativeUrl == "/" ? "" : ServerRelativeUrl);
+        public string Url => Site.WebApplication.UrlOf(ServerRelativeUrl);
         public SPSite Site { get; private set; }
         public SPWeb ParentWeb { get; private set; }
         public string WebTemplate { get; private set; }
