@@ -128,7 +128,7 @@ namespace Microsoft.Office.Server.ApplicationRegistry.MetadataModel
             return _view.Fields.Where(f => f.IsIdentifier);
         }
 
-        private Field Field(string name)
+        internal Field Field(string name)
         {
             return _view.Fields.First(f => f.Name == name);
         }

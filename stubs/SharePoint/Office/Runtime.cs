@@ -113,7 +113,7 @@ namespace Microsoft.Office.Server.ApplicationRegistry.Runtime
         {
             object value = _row[fieldName];
             object format;
-            if (value != null && _entity.GetFinderView().Fields.First(f => f.Name == fieldName).TypeDescriptor.GetProperties().TryGetValue("Format", out format))
+            if (value != null && _entity.Field(fieldName).TypeDescriptor.GetProperties().TryGetValue("Format", out format))
                 return string.Format(CultureInfo.CurrentCulture, (string)format, value);
             return value;
         }
