@@ -21,6 +21,7 @@ namespace SnapDb
         private readonly Table _table;
 
         private readonly TypeConverter _typeConverter;
+        private readonly Action? _onCommitted;
 
         private LeafNodePage? _currentLeafPage;
         private byte[]? _lastKey;
@@ -28,7 +29,7 @@ namespace SnapDb
         private bool _disposed;
         private static readonly TimeSpan InitialLockTimeout = TimeSpan.FromSeconds(5);
 
-        internal BulkLoadOperation(Table table, TypeConverter typeConverter)
+        internal BulkLoadOperation(Table table, TypeConverter typeConverter, Action? onCommitted = null)
         {
             // The write lock is taken before the emptiness check, so no other writer can add rows
             // between the check and the load.
@@ -45,6 +46,7 @@ namespace SnapDb
 
             _table = table;
             _typeConverter = typeConverter;
+            _onCommitted = onCommitted;
         }
 
 
@@ -105,6 +107,7 @@ namespace SnapDb
             // Set only after the table commit returns, so a failed commit still allows Add to be
             // called.
             _committed = true;
+            _onCommitted?.Invoke();
         }
 
         public void Dispose()

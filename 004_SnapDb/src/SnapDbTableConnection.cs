@@ -30,7 +30,7 @@ namespace SnapDb
       // Cloned so later changes to the caller's options, and the Path override below, never leak
       // between the caller and this connection.
       _options = options.Clone();
-      _typeConverter = new TypeConverter(options);
+      _typeConverter = new TypeConverter(_options);
       _storage = new Lazy<IStorage>(CreateStorage);
 
       // In memory mode the path doubles as the table name, so it must equal the name the in-memory
@@ -122,8 +122,9 @@ namespace SnapDb
     /// <inheritdoc/>
     public IBulkLoadOperation<TKey, TValue> BeginBulkLoad()
     {
-      // Opens its own table from the shared storage instead of reusing the adapter's table.
-      return new BulkLoadOperation<TKey, TValue>(OpenTable(), _typeConverter);
+      // Opens its own table from the shared storage instead of reusing the adapter's table; once the
+      // load commits, the adapter's table moves to the loaded tree.
+      return new BulkLoadOperation<TKey, TValue>(OpenTable(), _typeConverter, _tableAdapter.Rollback);
     }
 
     /// <inheritdoc />

@@ -91,6 +91,8 @@ public class TableConnectionTests
             }
 
             load.Commit();
+            Assert.Equal(3000, table.Count);
+            Assert.Equal("value 7", table[7]);
         }
 
         using var reopened = Open<int, string>(path);
@@ -178,6 +180,9 @@ public class TableConnectionTests
         using var table = new SnapDbTableConnection<int, string>(options);
         table[7] = "seven";
         table.Commit();
+        Assert.Equal("seven", table[7]);
+        options.CustomSerializer = null;
+        options.CustomDeserializer = null;
         Assert.Equal("seven", table[7]);
         Assert.Equal(Encoding.UTF8.GetBytes("x7"), table.Table.GetAll(default).Single().Key);
         Assert.Equal(Encoding.UTF8.GetBytes("xseven"), table.Table.Get(Encoding.UTF8.GetBytes("x7"))!.Value);
