@@ -182,7 +182,7 @@ public class CreateItemService
 			return new CreateItemResult
 			{
 				Id = item.ID,
-				Version = item[UIVersionStringField].ToString(),
+				Version = item.ParentList.GetItemById(item.ID)[UIVersionStringField].ToString(),
 				UrlRelativeToWeb = item.Url,
 				IsCompleted = false
 			};
@@ -356,7 +356,7 @@ public class CreateItemService
 			return new CreateItemResult
 			{
 				Id = item.ID,
-				Version = item[UIVersionStringField].ToString(),
+				Version = file.Item[UIVersionStringField].ToString(),
 				UrlRelativeToWeb = file.Url,
 				IsCompleted = false
 			};

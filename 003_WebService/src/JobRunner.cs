@@ -33,7 +33,7 @@ public static class JobRunner
         if (job == null)
             throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Error: Can't find job '{0}' passed as argument.", jobId));
 
-        if (!job.HistoryEntries.Any(x => x.StartTime >= since && x.Status == SPRunningJobStatus.Succeeded))
+        if (!job.HistoryEntries.Any(x => x.StartTime >= since && x.Status == SPRunningJobStatus.Succeeded && x.DatabaseName == site.ContentDatabase.Name))
             JobRunner2.WaitForJobCompletion(site, job.Name);
     }
 }

@@ -95,6 +95,7 @@ public class CreateItemTests
         {
             var first = Create(Metadata(c[0], c[1], "102.0", "SupportItemCreationContinuation='true'"), "");
             Assert.False(first.IsCompleted);
+            Assert.Equal(c[2], first.Version);
             Assert.Equal(c[2], Item(c[0], first.Id).Versions[0].VersionLabel);
             var last = new PelmetroServiceConnector().ContinueCreateItem(Metadata(c[0], c[1], "102.0", "ListItemId='" + first.Id + "'"));
             Assert.Equal(new object[] { first.Id, "102.0", true }, new object[] { last.Id, last.Version, last.IsCompleted });

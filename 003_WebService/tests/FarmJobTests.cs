@@ -103,6 +103,9 @@ public class FarmJobTests
     {
         TestFarm.Open("admin", "/sites/teams").EnsureJobRan(Cleanup, DateTime.UtcNow.AddHours(-1), new DateTime(2026, 3, 1, 8, 30, 0, DateTimeKind.Utc));
         Assert.Equal(2, Job().HistoryEntries.Count());
+        // That run was on the teams site's database, not on the root site's.
+        TestFarm.Open("admin").EnsureJobRan(Cleanup, DateTime.UtcNow.AddHours(-1), new DateTime(2026, 3, 1, 8, 30, 0, DateTimeKind.Utc));
+        Assert.Equal("WSS_Content", Job().HistoryEntries.Last().DatabaseName);
     }
 
     [Fact]

@@ -33,6 +33,7 @@ public class PermissionTests
         var service = TestFarm.Open("permissions");
         Assert.Equal(@"False: DEV\bob/User=Contribute, DEV\sales/SecurityGroup=Read, Owners/SharePointGroup=Full Control", Describe(service.GetFilePermissions("Docs/a.txt")));
         Assert.Equal("True: Owners/SharePointGroup=Full Control", Describe(service.GetFilePermissions("Docs/Old")));
+        Assert.Equal("False: Owners/SharePointGroup=Full Control", Describe(service.GetFilePermissions("Docs/Old/b.txt")));
     }
 
     [Fact]

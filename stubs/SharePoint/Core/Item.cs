@@ -160,7 +160,8 @@ namespace Microsoft.SharePoint
             att = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         }
 
-        internal override SPSecurableObject ParentSecurable => list;
+        /// <summary>The item's folder, which inherits from its own folder in turn, or else the list.</summary>
+        internal override SPSecurableObject ParentSecurable => (SPSecurableObject)new SPFolder(Web, (string)v["FileDirRef"]).Item ?? list;
         public int ID => data?.Id ?? 0;
         public SPList ParentList => list;
         public SPWeb Web => list.ParentWeb;
