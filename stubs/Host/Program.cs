@@ -1,4 +1,4 @@
-// Stand-in for IIS and SharePoint's web front end: serves the service's .asmx over HTTP on 127.0.0.1 through
+// Stands in for IIS and SharePoint's web front end: serves the service's .asmx over HTTP on 127.0.0.1 through
 // Mono's ASP.NET. "<web url>/_vti_bin/<name>.asmx" runs the site's "<name>.asmx"; Request.Path and RawUrl keep the URL.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for Nintex Workflow's content database (Nintex.Workflow.Administration.ContentDatabase): the farm has one
+// Stands in for Nintex Workflow's content database (Nintex.Workflow.Administration.ContentDatabase): the farm has one
 // Nintex database, named in the farm file as <Nintex ConnectionString="(SQL Server connection string)" DatabaseId="1">;
 // the commands run on a real SqlConnection to it.
 using System.Data.SqlClient;

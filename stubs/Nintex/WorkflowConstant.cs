@@ -1,4 +1,4 @@
-// Stand-in for Nintex Workflow's workflow constants (Nintex.Workflow: WorkflowConstant, WorkflowConstantCollection,
+// Stands in for Nintex Workflow's workflow constants (Nintex.Workflow: WorkflowConstant, WorkflowConstantCollection,
 // WorkflowConstantSecurity and its collection). Constants of the farm, a site collection or a web live in memory in
 // the farm file's <Nintex> section (SPFarm.Local.Source):
 //   <Constant Id="1" Title=".." Description=".." Value=".." Type="String" Sensitive="false" AdminOnly="false"

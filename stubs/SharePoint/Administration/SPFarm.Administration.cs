@@ -1,5 +1,5 @@
 // Stands in for the farm-wide administration parts of SharePoint's SPFarm (Microsoft.SharePoint.Administration): Central
-// Administration, BDC systems and record restrictions, read from the farm file through CORE's LoadAdministration hook:
+// Administration, BDC systems and record restrictions, read from the farm file when SPFarm.Load (Core/Farm.cs) loads it:
 //   <CentralAdministration Id="guid" Name="..."> <AlternateUrl Url="http://ca:10000/"/> <SmsAccount .../> </CentralAdministration>
 //   <LobSystem ...> (see Office/MetadataModel.cs)   <RecordRestrictions Site="/sites/a" Value="BlockEdit, BlockDelete"/>
 using System.Collections.Generic;

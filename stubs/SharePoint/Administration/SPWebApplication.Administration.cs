@@ -1,6 +1,6 @@
 // Stands in for the administration parts of SharePoint's SPWebApplication (Microsoft.SharePoint.Administration): its timer
-// job definitions, its SMS account and its parent web service; read through CORE's LoadAdministration hook from
-// <Job> (see SPJobDefinition.cs) and <SmsAccount> (see SPMobileMessagingAccount.cs) inside <WebApplication>.
+// job definitions, its SMS account and its parent web service; read, when SPFarm.Load (Core/Farm.cs) loads the web
+// application, from <Job> (see SPJobDefinition.cs) and <SmsAccount> (see SPMobileMessagingAccount.cs) inside <WebApplication>.
 using System;
 using System.Globalization;
 using System.Xml.Linq;

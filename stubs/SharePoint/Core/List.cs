@@ -113,7 +113,7 @@ namespace Microsoft.SharePoint
             bool recursive = (query.ViewAttributes ?? "").Contains("Recursive");
             var items = data.Where(d => recursive || string.Equals(d.Dir, RootPath, StringComparison.OrdinalIgnoreCase)).Select(d => new SPListItem(this, d))
                 .Where(i => where == null || Caml.Matches(where, i)).OrderBy(i => 0);
-            var compare = Comparer<object>.Create(Caml.Compare);
+            var compare = Comparer<object>.Default;
             foreach (var o in q.Elements("OrderBy").Elements("FieldRef"))
             {
                 string name = (string)o.Attribute("Name");
@@ -135,7 +135,7 @@ namespace Microsoft.SharePoint
         public uint RowLimit { get; set; }
     }
 
-    /// <summary>Evaluates a CAML Where clause on an item.</summary>
+    /// <summary>Evaluates a CAML Where clause on an item: And of BeginsWith, the parts that 003's query uses.</summary>
     internal static class Caml
     {
         internal static bool Matches(XElement c, SPListItem item)
@@ -143,45 +143,11 @@ namespace Microsoft.SharePoint
             switch (c.Name.LocalName)
             {
                 case "And": return c.Elements().All(x => Matches(x, item));
-                case "Or": return c.Elements().Any(x => Matches(x, item));
-            }
-            var field = c.Element("FieldRef");
-            object value = item.Raw((string)field.Attribute("Name"));
-            if (value is string s && s.Contains(";#")) value = string.Equals((string)field.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase) ? s.Substring(0, s.IndexOf(";#")) : s.Substring(s.IndexOf(";#") + 2);
-            string wanted = c.Element("Value")?.Value ?? "";
-            string text = value is DateTime d ? d.ToString("s") : Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
-            switch (c.Name.LocalName)
-            {
-                case "IsNull": return value == null || text == "";
-                case "IsNotNull": return !(value == null || text == "");
-                case "BeginsWith": return text.StartsWith(wanted, StringComparison.OrdinalIgnoreCase);
-                case "Contains": return text.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0;
-            }
-            int cmp = Compare(value, wanted);
-            switch (c.Name.LocalName)
-            {
-                case "Eq": return cmp == 0;
-                case "Neq": return cmp != 0;
-                case "Gt": return cmp > 0;
-                case "Geq": return cmp >= 0;
-                case "Lt": return cmp < 0;
-                case "Leq": return cmp <= 0;
+                case "BeginsWith":
+                    string text = Convert.ToString(item.Raw((string)c.Element("FieldRef").Attribute("Name")), CultureInfo.InvariantCulture) ?? "";
+                    return text.StartsWith(c.Element("Value")?.Value ?? "", StringComparison.OrdinalIgnoreCase);
             }
             throw new SPException("Unsupported CAML element " + c.Name.LocalName);
-        }
-
-        /// <summary>Compares a stored value with another value or with a query's text, by the stored value's type.</summary>
-        internal static int Compare(object value, object other)
-        {
-            if (value == null || other == null) return value == null ? (other == null ? 0 : -1) : 1;
-            string o = other as string;
-            switch (value)
-            {
-                case DateTime d: return d.CompareTo(o != null ? DateTime.Parse(o, CultureInfo.InvariantCulture) : (DateTime)other);
-                case bool b: return b.CompareTo(o != null ? (o == "1" || o.Equals("true", StringComparison.OrdinalIgnoreCase)) : (bool)other);
-                case string s: return string.Compare(s, Convert.ToString(other, CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase);
-                default: return Convert.ToDouble(value, CultureInfo.InvariantCulture).CompareTo(Convert.ToDouble(other, CultureInfo.InvariantCulture));
-            }
         }
     }
 

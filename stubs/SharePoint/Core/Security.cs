@@ -31,7 +31,6 @@ namespace Microsoft.SharePoint
     {
         internal SPSite site;
         public string LoginName { get; internal set; }
-        public string Email { get; internal set; }
         public bool IsDomainGroup { get; internal set; }
         /// <summary>The user's own regional settings; null when the user has none.</summary>
         public SPRegionalSettings RegionalSettings { get; internal set; }

@@ -1,6 +1,6 @@
 // Stands in for SharePoint's request context, site collections and webs (Microsoft.SharePoint: SPContext, SPSite, SPWeb),
 // regional settings and time zones. Farm file, inside <Site>:
-//  <User Id Login Name Email MobilePhone IsDomainGroup> <RegionalSettings .../> </User>
+//  <User Id Login Name MobilePhone IsDomainGroup> <RegionalSettings .../> </User>
 //  <Group Id Name/>   <RoleDefinition Id Name Type(SPRoleType) Order Description Hidden/>
 //  <Web Id Url Title Template Language> <RegionalSettings TimeZone="(TimeZoneInfo id)"/>
 //   <RoleAssignment Principal="(login or group name)" Roles="Read;Contribute"/> (none: inherits from the parent web)
@@ -78,7 +78,7 @@ namespace Microsoft.SharePoint
             LastContentModifiedDate = X.D(e, "LastContentModified", DateTime.UtcNow);
             users = e.Elements("User").Select(u => new SPUser
             {
-                ID = X.I(u, "Id", 0), LoginName = X.S(u, "Login"), Name = X.S(u, "Name") ?? X.S(u, "Login"), Email = X.S(u, "Email") ?? "",
+                ID = X.I(u, "Id", 0), LoginName = X.S(u, "Login"), Name = X.S(u, "Name") ?? X.S(u, "Login"),
                 IsDomainGroup = X.B(u, "IsDomainGroup"), site = this,
                 RegionalSettings = u.Element("RegionalSettings") == null ? null : new SPRegionalSettings(u.Element("RegionalSettings"))
             }).ToList();
@@ -89,13 +89,13 @@ namespace Microsoft.SharePoint
                 Description = X.S(r, "Description") ?? "", Hidden = X.B(r, "Hidden")
             }).ToList();
             new SPWeb(this, null, e.Element("Web"));
-            userInfoList = new SPList(RootWeb, XElement.Parse("<List Title='User Information List' Url='_catalogs/users'><Field Name='Name' Type='Text'/><Field Name='EMail' Type='Text'/><Field Name='MobilePhone' Type='Text'/></List>"));
+            userInfoList = new SPList(RootWeb, XElement.Parse("<List Title='User Information List' Url='_catalogs/users'><Field Name='Name' Type='Text'/><Field Name='MobilePhone' Type='Text'/></List>"));
             foreach (var u in users.ToList()) AddUserItem(u, e.Elements("User").Where(x => X.I(x, "Id", 0) == u.ID).Select(x => X.S(x, "MobilePhone")).FirstOrDefault());
         }
 
         void AddUserItem(SPUser user, string mobilePhone)
         {
-            userInfoList?.Load(user.ID, null, new Dictionary<string, object> { { "Title", user.Name }, { "Name", user.LoginName }, { "EMail", user.Email }, { "MobilePhone", mobilePhone ?? "" } });
+            userInfoList?.Load(user.ID, null, new Dictionary<string, object> { { "Title", user.Name }, { "Name", user.LoginName }, { "MobilePhone", mobilePhone ?? "" } });
         }
 
         internal static bool Under(string path, string root) =>
@@ -118,7 +118,7 @@ namespace Microsoft.SharePoint
             {
                 var user = users.FirstOrDefault(u => u.LoginName.Equals(login, StringComparison.OrdinalIgnoreCase));
                 if (user != null) return user;
-                user = new SPUser { ID = users.Concat<SPPrincipal>(groups).Select(p => p.ID).DefaultIfEmpty(0).Max() + 1, LoginName = login, Name = login, Email = "", site = this };
+                user = new SPUser { ID = users.Concat<SPPrincipal>(groups).Select(p => p.ID).DefaultIfEmpty(0).Max() + 1, LoginName = login, Name = login, site = this };
                 users.Add(user);
                 AddUserItem(user, null);
                 return user;
