@@ -31,17 +31,26 @@ namespace SnapDb
 
         internal BulkLoadOperation(Table table, TypeConverter typeConverter, Action? onCommitted = null)
         {
-            // The write lock is taken before the emptiness check, so no other writer can add rows
-            // between the check and the load.
-            if (!table.TryPromoteToWrite(InitialLockTimeout))
+            try
             {
-                throw new SnapDbException($"Cannot begin Bulk Load operation for table {table.TableName} because the table is already write locked.");
-            }
+                // The write lock is taken before the emptiness check, so no other writer can add rows
+                // between the check and the load.
+                if (!table.TryPromoteToWrite(InitialLockTimeout))
+                {
+                    throw new SnapDbException($"Cannot begin Bulk Load operation for table {table.TableName} because the table is already write locked.");
+                }
 
-            // Appending to the rightmost leaf is only valid when nothing already sits in the tree.
-            if (table.GetAll(EnumerationOptions.Default).Any())
+                // Appending to the rightmost leaf is only valid when nothing already sits in the tree.
+                if (table.GetAll(EnumerationOptions.Default).Any())
+                {
+                    throw new SnapDbException($"Cannot begin Bulk Load on table {table.TableName} because it is not empty.");
+                }
+            }
+            catch
             {
-                throw new SnapDbException($"Cannot begin Bulk Load on table {table.TableName} because it is not empty.");
+                // No operation is made, so no Dispose would release the table and its write lock.
+                table.Dispose();
+                throw;
             }
 
             _table = table;

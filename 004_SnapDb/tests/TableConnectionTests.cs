@@ -115,6 +115,9 @@ public class TableConnectionTests
         }
 
         Assert.Throws<SnapDbException>(() => table.BeginBulkLoad());
+        // The refused load holds no write lock.
+        table[3] = 3;
+        table.Commit();
     }
 
     [Fact]
