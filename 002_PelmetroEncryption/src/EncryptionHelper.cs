@@ -68,7 +68,11 @@ namespace Pelmetro.Encryption
 				{
 					// ASCII encoding turns characters outside 0-127 into '?', so different
 					// non-ASCII inputs can give the same hash.
-					var hashData = MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(input));
+					byte[] hashData;
+					using (var md5 = MD5.Create())
+					{
+						hashData = md5.ComputeHash(Encoding.ASCII.GetBytes(input));
+					}
 
 					var str = new StringBuilder();
 					foreach (byte d in hashData)
