@@ -613,9 +613,8 @@ public static class AlertXmlSerializer
             SPListItem userItem = web.SiteUserInfoList.GetItemById(alert.UserId);
             object currentPhone = userItem["MobilePhone"];
 
-            // The phone is written only when the stored value is not null and is not a non-empty
-            // string.
-            if (currentPhone != null && string.IsNullOrEmpty(currentPhone as string))
+            // The phone is written only when the user has none stored (null or an empty string).
+            if (currentPhone == null || string.IsNullOrEmpty(currentPhone as string))
             {
                 userItem["MobilePhone"] = mobilePhone;
                 userItem.Update();
@@ -691,12 +690,14 @@ public static class AlertXmlSerializer
     private static void ChangeStatus(SPAlert alert, SPAlertStatus status, XmlWriter writer)
     {
         writer.WriteStartElement(StatusChangedElement);
-        writer.WriteAttributeString(IdAttribute, alert.ID.ToString());
-        writer.WriteAttributeString(UserAttribute, alert.User.LoginName);
-        writer.WriteAttributeString(TitleAttribute, alert.Title);
-        writer.WriteAttributeString(BeforeAttribute, ((int)alert.Status).ToString(CultureInfo.InvariantCulture));
         try
         {
+            // A failure while the attributes are read, such as the owner lookup, is reported on
+            // this element like a failed update, and the element is still closed below.
+            writer.WriteAttributeString(IdAttribute, alert.ID.ToString());
+            writer.WriteAttributeString(UserAttribute, alert.User.LoginName);
+            writer.WriteAttributeString(TitleAttribute, alert.Title);
+            writer.WriteAttributeString(BeforeAttribute, ((int)alert.Status).ToString(CultureInfo.InvariantCulture));
             alert.Status = status;
             alert.Update(false);
         }

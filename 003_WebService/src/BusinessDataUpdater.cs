@@ -126,15 +126,15 @@ public static class BusinessDataUpdater
 						{
 							var column = enumerator.Current;
 							// Values follow the order of the columns, so Values[k] belongs to
-							// Columns[k].
-							values.Add(instance.GetFormatted(column.Name).ToString());
+							// Columns[k]. An empty (null) value gives an empty string.
+							values.Add(Convert.ToString(instance.GetFormatted(column.Name)));
 						}
 					}
 
 					results.Add(new EntityInstance
 					{
 						Id = EntityInstanceIdEncoder.EncodeEntityInstanceId(instance.GetIdentifierValues().ToArray()),
-						DisplayName = instance.GetFormatted(idColumnName).ToString(),
+						DisplayName = Convert.ToString(instance.GetFormatted(idColumnName)),
 						Values = values.ToArray()
 					});
 				}

@@ -280,8 +280,10 @@ public class CreateItemService
 		foreach (XmlNode node in xml.SelectNodes("//Attachments/Attachment"))
 		{
 			int length = int.Parse(node.Attributes["Length"].Value);
-			byte[] content = new byte[length];
-			if (stream.Read(content, 0, length) != length)
+			// ReadBytes reads until it has the length or the stream ends, as a network stream may
+			// answer a read with fewer bytes.
+			byte[] content = new BinaryReader(stream).ReadBytes(length);
+			if (content.Length != length)
 			{
 				throw new InvalidOperationException("Attachment length mismatch");
 			}

@@ -240,8 +240,7 @@ public static class ListItemUpdater
             throw new System.InvalidOperationException("Unable to find SPListItem.UpdateInternal method");
         }
         // Only the nine-argument call is retried. A failure is retried while attempts is below 5,
-        // so UpdateInternal is called at most six times. After that the loop ends without
-        // rethrowing.
+        // so UpdateInternal is called at most six times. After that the last failure is rethrown.
         int attempts = 0;
         bool retry;
         do
@@ -268,6 +267,10 @@ public static class ListItemUpdater
                 if (attempts++ < 5)
                 {
                     retry = true;
+                }
+                else
+                {
+                    throw;
                 }
             }
         }

@@ -162,10 +162,10 @@ public static class ListItemXmlExporter
 			}
 			else
 			{
-				// Without a resolved user, the value is split on ",#" and the second part is
-				// taken, so "7,#Some Name" gives "Some Name"; fewer than two parts leaves
+				// Without a resolved user, the value is split on ";#" and the second part is
+				// taken, so "7;#Some Name" gives "Some Name"; fewer than two parts leaves
 				// CreatedBy empty.
-				string[] parts = version.CreatedBy.ToString().Split(new string[] { ",#" }, StringSplitOptions.RemoveEmptyEntries);
+				string[] parts = version.CreatedBy.ToString().Split(new string[] { ";#" }, StringSplitOptions.RemoveEmptyEntries);
 				if (parts.Length >= 2)
 				{
 					createdBy = parts[1];
@@ -178,7 +178,9 @@ public static class ListItemXmlExporter
 		writer.WriteAttributeString("Number", version.VersionLabel);
 		writer.WriteAttributeString("Created", version.Created.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
 		writer.WriteAttributeString("CreatedBy", createdBy);
-		writer.WriteAttributeString("Url", GetVersionUrl(version.ListItem, version.VersionLabel, GetDocStoreVersion(item)));
+		// The store version is that of the file's version with this label; the current version is
+		// not among the file's versions, so it has none and is matched by its label.
+		writer.WriteAttributeString("Url", GetVersionUrl(version.ListItem, version.VersionLabel, GetDocStoreVersion(item.File == null ? null : item.File.Versions.GetVersionFromLabel(version.VersionLabel))));
 	}
 
 	/// <summary>

@@ -645,7 +645,8 @@ public static class WorkflowHistoryExporter
             command.CommandType = CommandType.Text;
             command.Parameters.Add("@workflowInstanceId", SqlDbType.UniqueIdentifier).Value = workflowInstanceId;
 
-            return Convert.ToInt64(GetValue(web, command));
+            // An instance that is not stored answers no row, which is refused rather than read as id 0.
+            return Convert.ToInt64(GetValue(web, command) ?? throw new KeyNotFoundException("The workflow instance '" + workflowInstanceId + "' cannot be found"));
         }
     }
 

@@ -61,7 +61,7 @@ public class BusinessDataTests
         Assert.Equal(new[] { false, true, true, false }, result.Columns.Select(c => c.ShowInPicker));
         Assert.Equal(new[] { Id(1), Id(3) }, result.Results.Select(r => r.Id));
         Assert.Equal(new[] { "Contoso", "Contoso West" }, result.Results.Select(r => r.DisplayName));
-        Assert.Equal(new[] { "3", "Contoso West", "Lyon", "69" }, result.Results[1].Values);
+        Assert.Equal(new[] { "3", "Contoso West", "Lyon", "" }, result.Results[1].Values);
     }
 
     [Fact]

@@ -40,7 +40,14 @@ public class CreateItemTests
     private static CreateItemResult Create(XmlDocument metadata, string content)
     {
         TestFarm.Open("creation");
-        return new PelmetroServiceConnector().CreateItem(metadata, new MemoryStream(Encoding.UTF8.GetBytes(content)));
+        return new PelmetroServiceConnector().CreateItem(metadata, new Trickle(Encoding.UTF8.GetBytes(content)));
+    }
+
+    // Answers each read with one byte at most, as a network stream may.
+    private sealed class Trickle : MemoryStream
+    {
+        public Trickle(byte[] buffer) : base(buffer) { }
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
     }
 
     private static SPListItem Item(string listId, int id)

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.SharePoint;
 using Xunit;
 using static ModerationTests;
 
@@ -24,6 +25,15 @@ public class SystemPropertiesTests
         Assert.Equal("2;#Ben", item["Editor"]);
         Assert.Equal(new DateTime(1900, 1, 1), item["Created"]);
         Assert.Equal(new DateTime(8900, 12, 31, 23, 59, 59), item["Modified"]);
+    }
+
+    // A save that keeps failing (a folder named like the file already there) is not reported as done.
+    [Fact]
+    public void SetUserAndDatesRethrowsWhenSaveKeepsFailing()
+    {
+        TestFarm.Open("updates");
+        var folder = SPContext.Current.Web.Lists[Docs].Items.Add("Docs", SPFileSystemObjectType.Folder, "a.txt");
+        Assert.Throws<SPException>(() => ListItemUpdater.SetUserAndDates(folder, 1, null, 1, null));
     }
 
     [Fact]

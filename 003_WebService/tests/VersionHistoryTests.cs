@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
+using System.Xml.Serialization;
+using Pelmetro.WebService.Entities;
 using Xunit;
 using static TestFarm;
 
@@ -40,6 +42,9 @@ public class VersionHistoryTests
         Assert.Equal(new[] { "3", "10" }, Attributes(history, "Size"));
         Assert.Equal(new[] { "First", "Typo" }, Attributes(history, "Comment"));
         Assert.Equal(new[] { null, "Fixed" }, Values(history, "Summary"));
+        // Past the file's second store version, an earlier version links to its own history URL.
+        history = XDocument.Parse(TestFarm.Open("creation").GetVersionHistory(Docs, 3));
+        Assert.Equal(new[] { "_vti_history/512/Docs/plan.txt", "_vti_history/513/Docs/plan.txt", "Docs/plan.txt" }, Attributes(history, "Url"));
     }
 
     [Fact]
@@ -63,6 +68,7 @@ public class VersionHistoryTests
             var result = Soap(url, "ContinueCreateItem", new XElement(XName.Get("metadata", Service), metadata));
             Assert.Equal(new[] { "1", "3.0", "Lists/TeamTasks/1_.000" }, new[] { "Id", "Version", "UrlRelativeToWeb" }.Select(n => (string)result.Element(XName.Get(n, Service))));
             Assert.Null(result.Element(XName.Get("IsCompleted", Service)));
+            Assert.True(((CreateItemResult)new XmlSerializer(typeof(CreateItemResult), new XmlRootAttribute("ContinueCreateItemResult") { Namespace = Service }).Deserialize(result.CreateReader())).IsCompleted);
             var history = XDocument.Parse((string)Soap(url, "GetVersionHistory", new XElement(XName.Get("listId", Service), "33333333-0000-4000-8000-000000000005"), new XElement(XName.Get("itemId", Service), 1)));
             Assert.Equal(new[] { "3.0", "2026-03-02T08:00:00Z", @"DEV\bob" }, new[] { "Number", "Created", "CreatedBy" }.Select(n => Attributes(history, n).Single()));
         });

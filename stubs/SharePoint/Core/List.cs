@@ -303,7 +303,7 @@ namespace Microsoft.SharePoint
     public partial class SPContentTypeCollection : SPBaseCollection<SPContentType>
     {
         internal SPContentTypeCollection(IEnumerable<SPContentType> types) : base(types.ToList()) { }
-        public SPContentType this[SPContentTypeId id] => this.FirstOrDefault(c => c.Id == id) ?? throw new ArgumentException("No content type with the id " + id);
+        public SPContentType this[SPContentTypeId id] => this.FirstOrDefault(c => c.Id == id);
     }
 
     public partial class SPView

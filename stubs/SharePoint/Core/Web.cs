@@ -95,7 +95,7 @@ namespace Microsoft.SharePoint
 
         void AddUserItem(SPUser user, string mobilePhone)
         {
-            userInfoList?.Load(user.ID, null, new Dictionary<string, object> { { "Title", user.Name }, { "Name", user.LoginName }, { "MobilePhone", mobilePhone ?? "" } });
+            userInfoList?.Load(user.ID, null, new Dictionary<string, object> { { "Title", user.Name }, { "Name", user.LoginName }, { "MobilePhone", mobilePhone } });
         }
 
         internal static bool Under(string path, string root) =>

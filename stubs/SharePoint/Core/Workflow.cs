@@ -31,7 +31,7 @@ namespace Microsoft.SharePoint.Workflow
             this.web = web;
         }
 
-        public SPWorkflowAssociation this[Guid id] => this.FirstOrDefault(a => a.Id == id) ?? throw new ArgumentException("No workflow association with the id " + id);
+        public SPWorkflowAssociation this[Guid id] => this.FirstOrDefault(a => a.Id == id);
 
         /// <summary>The associations as WorkflowTemplates xml, instantiation URLs made absolute (an association without one fails with NullReferenceException).</summary>
         public string SoapXml => new XElement("WorkflowTemplates", this.Select(a => new XElement("WorkflowTemplate",

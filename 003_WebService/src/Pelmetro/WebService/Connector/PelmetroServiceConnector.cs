@@ -741,9 +741,10 @@ namespace Pelmetro.WebService.Connector
 		{
 			try
 			{
-				// Any failure of the indexer is turned into KeyNotFoundException naming the
-				// association id, with the cause kept as the inner exception.
-				return contentType.WorkflowAssociations[workflowAssociationId];
+				// Any failure of the indexer, or no association (the indexer answers null), is
+				// turned into KeyNotFoundException naming the association id, with the cause kept as
+				// the inner exception.
+				return contentType.WorkflowAssociations[workflowAssociationId] ?? throw new ArgumentOutOfRangeException(nameof(workflowAssociationId));
 			}
 			catch (Exception exception)
 			{
@@ -767,9 +768,10 @@ namespace Pelmetro.WebService.Connector
 		{
 			try
 			{
-				// Any failure of the indexer is rethrown as KeyNotFoundException naming the id,
-				// with the cause kept as the inner exception.
-				return contentTypeCollection[contentTypeId];
+				// Any failure of the indexer, or no content type (the indexer answers null), is
+				// rethrown as KeyNotFoundException naming the id, with the cause kept as the inner
+				// exception.
+				return contentTypeCollection[contentTypeId] ?? throw new ArgumentOutOfRangeException(nameof(contentTypeId));
 			}
 			catch (Exception exception)
 			{

@@ -22,7 +22,7 @@ namespace Pelmetro.WebService.Entities
         private string itemUrlRelativeToWeb;
 
         // indicates if the operation have been completed when the method returns. False if the operation has been started and is still in progress.
-        private bool isCompleted;
+        private bool isCompleted = true;
 
         /// <summary>
         /// Excluded from binary serialization by NonSerialized. XmlSerializer writes only public
@@ -76,8 +76,8 @@ namespace Pelmetro.WebService.Entities
         public bool IsCompleted
         {
             // Because of DefaultValue(true), XmlSerializer omits this element when the value is
-            // true and writes it only when it is false. A new instance starts false, so callers
-            // must set true explicitly.
+            // true and writes it only when it is false. A new instance starts true, so a result
+            // read back without the element is completed.
             get { return isCompleted; }
             set { isCompleted = value; }
         }
