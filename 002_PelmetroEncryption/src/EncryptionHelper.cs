@@ -121,8 +121,7 @@ namespace Pelmetro.Encryption
 			// UTF-16 (Encoding.Unicode) must match the decoding in StorageDecrypt.
 			var encodedBytes = Encoding.Unicode.GetBytes(data);
 			var protectedBytes = StorageEncrypt(encodedBytes);
-			var encoded = Convert.ToBase64String(protectedBytes);
-			return encoded;
+			return Convert.ToBase64String(protectedBytes);
 		}
 
 		public static byte[] StorageEncrypt(byte[] data)
@@ -143,8 +142,7 @@ namespace Pelmetro.Encryption
 			// a FormatException.
 			var encodedBytes = Convert.FromBase64String(data);
 			var unprotectedBytes = StorageDecrypt(encodedBytes);
-			var decoded = Encoding.Unicode.GetString(unprotectedBytes);
-			return decoded;
+			return Encoding.Unicode.GetString(unprotectedBytes);
 		}
 
 		public static byte[] StorageDecrypt(byte[] data)
