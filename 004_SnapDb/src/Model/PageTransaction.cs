@@ -15,9 +15,9 @@ namespace SnapDb.Model
             State = TransactionState.Started;
             TransactionNumber = transactionNumber;
             RowCount = rowCount;
-            // The literal 1 stands in for the Started state and 2 in Commit for Committed, so
-            // CheckParity accepts only those pairings; an entry that fails is reset to Unknown.
-            _parity = (1 ^ transactionNumber) ^ rowCount;
+            // The parity pairs the state with the number and row count, so CheckParity accepts only
+            // Started here and Committed after Commit; an entry that fails is reset to Unknown.
+            _parity = ((int) TransactionState.Started ^ transactionNumber) ^ rowCount;
         }
 
         public void CheckParity()
@@ -39,7 +39,7 @@ namespace SnapDb.Model
         public void Commit()
         {
             State = TransactionState.Committed;
-            _parity = (2 ^ TransactionNumber) ^ RowCount;
+            _parity = ((int) TransactionState.Committed ^ TransactionNumber) ^ RowCount;
         }
     }
 }
