@@ -133,22 +133,22 @@ namespace SnapDb
 
         private LeafNodeEntry CreateLeafNodeEntry(byte[] keyBytes, byte[] valueBytes)
         {
-            var rval = _table.CreateLeafNodeEntry(keyBytes, valueBytes, null);
+            var entry = _table.CreateLeafNodeEntry(keyBytes, valueBytes, null);
 
             // if paged out, the first 8 bytes of the value will indicate the address of the page
-            if (rval.Key.IsPagedOut)
+            if (entry.Key.IsPagedOut)
             {
                 // Overflow content pages are finished as soon as the entry is created, because the
                 // builder never returns to them.
-                CloseContentPages(BitConverter.ToInt64(rval.Key.Content, 0));
+                CloseContentPages(BitConverter.ToInt64(entry.Key.Content, 0));
             }
 
-            if (rval.Value.IsPagedOut)
+            if (entry.Value.IsPagedOut)
             {
-                CloseContentPages(BitConverter.ToInt64(rval.Value.Content, 0));
+                CloseContentPages(BitConverter.ToInt64(entry.Value.Content, 0));
             }
 
-            return rval;
+            return entry;
         }
 
         private void CloseContentPages(long address)

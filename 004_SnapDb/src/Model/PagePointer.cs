@@ -31,13 +31,13 @@ namespace SnapDb.Model
             {
                 fixed (byte* p = bytes)
                 {
-                    var header = *(PagePointer*) p;
+                    var pointer = *(PagePointer*) p;
 
                     // A slot whose parity fails is zeroed rather than rejected, so a torn write
                     // loses only that slot.
-                    header.FirstPointer.CheckParity();
-                    header.SecondPointer.CheckParity();
-                    return header;
+                    pointer.FirstPointer.CheckParity();
+                    pointer.SecondPointer.CheckParity();
+                    return pointer;
                 }
             }
         }
@@ -47,9 +47,9 @@ namespace SnapDb.Model
             var bytes = new byte[Size];
             unsafe
             {
-                fixed (PagePointer* header = &this)
+                fixed (PagePointer* pointer = &this)
                 {
-                    Marshal.Copy(new IntPtr(header), bytes, 0, bytes.Length);
+                    Marshal.Copy(new IntPtr(pointer), bytes, 0, bytes.Length);
                 }
             }
 

@@ -33,13 +33,13 @@ namespace SnapDb.Model
             {
                 fixed (byte* p = bytes)
                 {
-                    var header = *(PageTransactionContainer*) p;
+                    var container = *(PageTransactionContainer*) p;
 
                     // Each record is checked alone, so one corrupt record is cleared while the
                     // other survives.
-                    header.FirstTransaction.CheckParity();
-                    header.SecondTransaction.CheckParity();
-                    return header;
+                    container.FirstTransaction.CheckParity();
+                    container.SecondTransaction.CheckParity();
+                    return container;
                 }
             }
         }
@@ -49,9 +49,9 @@ namespace SnapDb.Model
             var bytes = new byte[Size];
             unsafe
             {
-                fixed (PageTransactionContainer* header = &this)
+                fixed (PageTransactionContainer* container = &this)
                 {
-                    Marshal.Copy(new IntPtr(header), bytes, 0, bytes.Length);
+                    Marshal.Copy(new IntPtr(container), bytes, 0, bytes.Length);
                 }
             }
 
