@@ -131,7 +131,7 @@ public class CreateItemService
 		{
 			if (state.Metadata.ListItemId != -1)
 			{
-				state.Item = f.a<SPListItem>(new Func<SPListItem>(state.LoadItem));
+				state.Item = SharePointRetry.Run(state.LoadItem);
 			}
 		}
 		catch
@@ -159,7 +159,7 @@ public class CreateItemService
 			writer.IsCurrentVersion2 = IsAllDayEvent(xml);
 			writer.RegionalSettings = GetRegionalSettings(writer.Context.Item);
 			ForEachMappedField(writer.Context.Metadata, xml, new Action<SPField, string>(writer.WriteFieldValue));
-			f.a(new Action(writer.Context.CommitItem));
+			SharePointRetry.Run(writer.Context.CommitItem);
 		}
 		AddAttachments(state.Item, xml, state.Metadata.IsCurrentVersion, stream);
 		UpdateAttachmentUrls(xml, state.Item);
@@ -171,7 +171,7 @@ public class CreateItemService
 	private static CreateItemResult ContinueListItem(ItemMetadata metadata, XmlDocument xml)
 	{
 		ItemLookupContext lookup = new ItemLookupContext { Metadata = metadata };
-		SPListItem item = f.a<SPListItem>(new Func<SPListItem>(lookup.GetItem));
+		SPListItem item = SharePointRetry.Run(lookup.GetItem);
 		return CompleteListItem(lookup.Metadata, xml, item);
 	}
 
@@ -518,7 +518,7 @@ public class CreateItemService
 				saver.Item[value] = ConvertFieldValue(saver.Item, fieldByInternalName, value2, isAllDayEvent, regionalSettings);
 			}
 		}
-		f.a(new Action(saver.SaveItem));
+		SharePointRetry.Run(saver.SaveItem);
 	}
 
 	private static object ConvertFieldValue(SPListItem item, SPField field, string value, bool isAllDayEvent, SPRegionalSettings regionalSettings)
@@ -612,7 +612,7 @@ public class CreateItemService
 		}
 		if (flag)
 		{
-			f.a(new Action(updater.SystemUpdateItem));
+			SharePointRetry.Run(updater.SystemUpdateItem);
 		}
 	}
 
@@ -625,7 +625,7 @@ public class CreateItemService
 			'.'
 		})[0]);
 		List<int> list = new List<int>();
-		SPListItemVersion version = f.a<SPListItemVersion>(new Func<SPListItemVersion>(lookup.GetFirstVersion));
+		SPListItemVersion version = SharePointRetry.Run(lookup.GetFirstVersion);
 		if (version == null)
 		{
 			return true;
@@ -638,7 +638,7 @@ public class CreateItemService
 			}
 			list.Add(version.VersionId);
 			lookup.Item.Update();
-			version = f.a<SPListItemVersion>(new Func<SPListItemVersion>(lookup.ReloadFirstVersion));
+			version = SharePointRetry.Run(lookup.ReloadFirstVersion);
 		}
 		foreach (int versionId in list)
 		{
@@ -647,7 +647,7 @@ public class CreateItemService
 				VersionLookup = lookup,
 				VersionId = versionId
 			};
-			f.a(new Action(deleter.DeleteVersion));
+			SharePointRetry.Run(deleter.DeleteVersion);
 		}
 		return version.VersionId / 512 >= targetMajor;
 	}

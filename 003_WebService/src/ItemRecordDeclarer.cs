@@ -36,7 +36,7 @@ public class ItemRecordDeclarer
 			// shows the record fields just set.
 			sPListItem = list.GetItemById(itemId);
 		}
-		using (IDisposable scope = global::c.a())
+		using (IDisposable scope = EventFiringScope.Disable())
 		{
 			itemHoldRecordStatus = (ItemHoldRecordStatus)sPListItem[HoldRecordStatusField];
 			// The lock icon needs both flags; either one alone leaves the overlay unchanged.

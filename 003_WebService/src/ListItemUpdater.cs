@@ -91,7 +91,7 @@ public static class ListItemUpdater
         }
         if (update.Status != Microsoft.SharePoint.SPModerationStatusType.Approved)
         {
-            f.a(new System.Action(update.RefreshModeration));
+            SharePointRetry.Run(update.RefreshModeration);
         }
     }
 

@@ -4,13 +4,13 @@ using Microsoft.SharePoint;
 /// <summary>
 /// A scope that turns SharePoint event firing off on this thread until it is disposed.
 /// </summary>
-internal class c : SPItemEventReceiver, IDisposable
+internal class EventFiringScope : SPItemEventReceiver, IDisposable
 {
     private bool _wasEnabled;
 
-    public static IDisposable a()
+    public static IDisposable Disable()
     {
-        c scope = new c();
+        EventFiringScope scope = new EventFiringScope();
         scope._wasEnabled = scope.EventFiringEnabled;
         scope.EventFiringEnabled = false;
         return scope;

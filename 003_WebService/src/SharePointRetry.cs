@@ -3,14 +3,14 @@ using System;
 /// <summary>
 /// Runs a SharePoint operation; a failure is retried at most 5 times, then the last one is rethrown.
 /// </summary>
-internal static class f
+internal static class SharePointRetry
 {
-    public static void a(Action action)
+    public static void Run(Action action)
     {
-        a<object>(() => { action(); return null; });
+        Run<object>(() => { action(); return null; });
     }
 
-    public static T a<T>(Func<T> operation)
+    public static T Run<T>(Func<T> operation)
     {
         for (int attempts = 0; ; attempts++)
         {
