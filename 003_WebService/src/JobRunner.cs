@@ -5,7 +5,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Pelmetro.WebService.Entities;
 
-public static class JobRunner
+public static partial class JobRunner
 {
     public static string[] GetAlternateUrls()
     {
@@ -34,6 +34,6 @@ public static class JobRunner
             throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, "Error: Can't find job '{0}' passed as argument.", jobId));
 
         if (!job.HistoryEntries.Any(x => x.StartTime >= since && x.Status == SPRunningJobStatus.Succeeded && x.DatabaseName == site.ContentDatabase.Name))
-            JobRunner2.WaitForJobCompletion(site, job.Name);
+            WaitForJobCompletion(site, job.Name);
     }
 }

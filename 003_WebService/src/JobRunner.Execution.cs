@@ -6,7 +6,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebPartPages;
 
-public static class JobRunner2
+public static partial class JobRunner
 {
     public static Guid RunJob(SPSite site, string name)
     {
