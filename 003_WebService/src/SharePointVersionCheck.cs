@@ -12,7 +12,7 @@ internal static class SharePointVersionCheck
 	public static void EnsureSharePoint2007Site()
 	{
 		// Compares the major version of the loaded SharePoint assembly, 12 for the 2007 release.
-		if (typeof(SPContext).Assembly.GetName().Version.Major != 12)
+		if (typeof(SPContext).Assembly.GetName().Version.Major != Sp2007MajorVersion)
 		{
 			throw new InvalidOperationException("The current site is not a SharePoint 2007 site.");
 		}
