@@ -36,8 +36,7 @@ public class CreateItemService
 
 	private static SPFile GetFile(SPWeb web, string url)
 	{
-		SPResourcePath sprelativeUrl = SPResourcePath.FromDecodedUrl(url);
-		return web.GetFile(sprelativeUrl);
+		return web.GetFile(SPResourcePath.FromDecodedUrl(url));
 	}
 
 	private static bool IncludesValidationMetaInfo(XmlDocument xml)
@@ -110,7 +109,7 @@ public class CreateItemService
 		int status;
 		if (metadata.List.EnableModeration && int.TryParse(moderationStatus, out status))
 		{
-			metadata.ModerationStatus = new SPModerationStatusType?((SPModerationStatusType)status);
+			metadata.ModerationStatus = (SPModerationStatusType)status;
 		}
 		metadata.CheckInComment = xml.DocumentElement.Attributes["CheckInComment"].Value;
 		bool supportItemCreationContinuation;
@@ -125,7 +124,7 @@ public class CreateItemService
 	{
 		ItemCreationState state = new ItemCreationState();
 		state.Metadata = metadata;
-		string text = state.Metadata.AbsoluteUrl.OriginalString;
+		string url = state.Metadata.AbsoluteUrl.OriginalString;
 		state.Item = null;
 		try
 		{
@@ -145,18 +144,18 @@ public class CreateItemService
 		{
 			ItemFieldWriter writer = new ItemFieldWriter();
 			writer.Context = state;
-			if (text.EndsWith("/", StringComparison.OrdinalIgnoreCase))
+			if (url.EndsWith("/", StringComparison.OrdinalIgnoreCase))
 			{
-				text = text.Remove(text.Length - 1);
+				url = url.Remove(url.Length - 1);
 			}
-			int num = text.LastIndexOf("/", StringComparison.OrdinalIgnoreCase);
-			string folderUrl = text.Substring(0, num);
-			string leafName = text.Substring(num + 1);
+			int lastSlash = url.LastIndexOf("/", StringComparison.OrdinalIgnoreCase);
+			string folderUrl = url.Substring(0, lastSlash);
+			string leafName = url.Substring(lastSlash + 1);
 			SPFileSystemObjectType type = writer.Context.Metadata.IsFolder ? SPFileSystemObjectType.Folder : SPFileSystemObjectType.File;
-			SPResourcePath sprelativeUrl = SPResourcePath.FromDecodedUrl(folderUrl);
-			SPResourcePath sprelativeUrl2 = SPResourcePath.FromDecodedUrl(leafName);
-			writer.Context.Item = writer.Context.Metadata.List.Items.Add(sprelativeUrl, type, sprelativeUrl2);
-			writer.IsCurrentVersion2 = IsAllDayEvent(xml);
+			SPResourcePath folderPath = SPResourcePath.FromDecodedUrl(folderUrl);
+			SPResourcePath leafPath = SPResourcePath.FromDecodedUrl(leafName);
+			writer.Context.Item = writer.Context.Metadata.List.Items.Add(folderPath, type, leafPath);
+			writer.IsAllDayEvent = IsAllDayEvent(xml);
 			writer.RegionalSettings = GetRegionalSettings(writer.Context.Item);
 			ForEachMappedField(writer.Context.Metadata, xml, new Action<SPField, string>(writer.WriteFieldValue));
 			SharePointRetry.Run(writer.Context.CommitItem);
@@ -188,7 +187,7 @@ public class CreateItemService
 			};
 		}
 		FieldUpdateSet updates = GetDeferredFieldValues(xml, item);
-		ListItemUpdater.SetUserAndDates(item, new int?(metadata.AuthorId), new DateTime?(metadata.Created), new int?(metadata.EditorId), new DateTime?(metadata.Modified));
+		ListItemUpdater.SetUserAndDates(item, metadata.AuthorId, metadata.Created, metadata.EditorId, metadata.Modified);
 		ListItemUpdater.SetFieldValues(updates.FieldValuesToUpdateAfterAuthorsAndTimeStamps, item);
 		if (item.ParentList.EnableModeration && metadata.ModerationStatus.HasValue)
 		{
@@ -364,7 +363,7 @@ public class CreateItemService
 			};
 		}
 		item = file.Item;
-		ListItemUpdater.SetUserAndDates(item, new int?(metadata.AuthorId), new DateTime?(metadata.Created), new int?(metadata.EditorId), new DateTime?(metadata.Modified));
+		ListItemUpdater.SetUserAndDates(item, metadata.AuthorId, metadata.Created, metadata.EditorId, metadata.Modified);
 		if (item.ParentList.EnableModeration && metadata.ModerationStatus.HasValue)
 		{
 			ListItemUpdater.ApplyModerationStatus(item, metadata.ModerationStatus.Value, metadata.ModerationComment, true);
@@ -381,14 +380,14 @@ public class CreateItemService
 
 	private static SPFile AddFile(SPWeb web, string url, ItemMetadata metadata, Stream stream)
 	{
-		SPFileCollectionAddParameters spfileCollectionAddParameters = new SPFileCollectionAddParameters
+		SPFileCollectionAddParameters parameters = new SPFileCollectionAddParameters
 		{
 			Overwrite = true,
 			CheckInComment = metadata.CheckInComment,
 			CheckRequiredFields = false
 		};
-		SPResourcePath sprelativeUrl = SPResourcePath.FromDecodedUrl(url);
-		SPFile file = web.Files.Add(sprelativeUrl, stream, spfileCollectionAddParameters);
+		SPResourcePath path = SPResourcePath.FromDecodedUrl(url);
+		SPFile file = web.Files.Add(path, stream, parameters);
 		return ResolveAssetFile(web, file);
 	}
 
@@ -397,13 +396,13 @@ public class CreateItemService
 		FieldValueMap valueMap = new FieldValueMap();
 		valueMap.FieldValues = new Hashtable();
 		ForEachMappedField(metadata, xml, new Action<SPField, string>(valueMap.AddFieldValue));
-		SPFileCollectionAddParameters spfileCollectionAddParameters = new SPFileCollectionAddParameters
+		SPFileCollectionAddParameters parameters = new SPFileCollectionAddParameters
 		{
 			Properties = valueMap.FieldValues,
 			Overwrite = true
 		};
-		SPResourcePath sprelativeUrl = SPResourcePath.FromDecodedUrl(url);
-		SPFile file = web.Files.Add(sprelativeUrl, stream, spfileCollectionAddParameters);
+		SPResourcePath path = SPResourcePath.FromDecodedUrl(url);
+		SPFile file = web.Files.Add(path, stream, parameters);
 		file = ResolveAssetFile(web, file);
 		if (string.IsNullOrEmpty(metadata.CheckInComment))
 		{
@@ -424,15 +423,15 @@ public class CreateItemService
 
 	private static IList<SPField> GetMappableFields(ItemMetadata metadata)
 	{
-		List<SPField> list = new List<SPField>();
-		foreach (object obj in metadata.List.Fields)
+		List<SPField> fields = new List<SPField>();
+		foreach (object field in metadata.List.Fields)
 		{
-			if (obj is SPFieldBoolean || obj is SPFieldChoice || obj is SPFieldCurrency || obj is SPFieldDateTime || obj is SPFieldNumber || obj is SPFieldText)
+			if (field is SPFieldBoolean || field is SPFieldChoice || field is SPFieldCurrency || field is SPFieldDateTime || field is SPFieldNumber || field is SPFieldText)
 			{
-				list.Add((SPField)obj);
+				fields.Add((SPField)field);
 			}
 		}
-		return list;
+		return fields;
 	}
 
 	private static string GetPropertyName(SPField field)
@@ -470,12 +469,12 @@ public class CreateItemService
 			SPList list = web.Lists.GetList(matcher.File.ParentFolder.ContainingDocumentLibrary, false);
 			if (list != null && (int)list.BaseTemplate == AssetLibraryTemplateId)
 			{
-				string text = Path.GetFileNameWithoutExtension(matcher.File.Name);
-				if (text == null)
+				string fileName = Path.GetFileNameWithoutExtension(matcher.File.Name);
+				if (fileName == null)
 				{
-					text = string.Empty;
+					fileName = string.Empty;
 				}
-				string queryText = string.Format("<Where><And><BeginsWith><FieldRef Name=\"FileLeafRef\" /><Value Type=\"File\">{0}</Value></BeginsWith><BeginsWith><FieldRef Name=\"ContentTypeId\" /><Value Type=\"Computed\">0x0120D520A808</Value></BeginsWith></And></Where><OrderBy><FieldRef Name=\"ID\" Ascending=\"FALSE\"/></OrderBy>", SecurityElement.Escape(text));
+				string queryText = string.Format("<Where><And><BeginsWith><FieldRef Name=\"FileLeafRef\" /><Value Type=\"File\">{0}</Value></BeginsWith><BeginsWith><FieldRef Name=\"ContentTypeId\" /><Value Type=\"Computed\">0x0120D520A808</Value></BeginsWith></And></Where><OrderBy><FieldRef Name=\"ID\" Ascending=\"FALSE\"/></OrderBy>", SecurityElement.Escape(fileName));
 				SPQuery query = new SPQuery
 				{
 					Query = queryText,
@@ -512,10 +511,10 @@ public class CreateItemService
 			XmlAttributeCollection attributes = (xmlNode != null) ? xmlNode.Attributes : null;
 			if (attributes != null)
 			{
-				string value = xmlNode.Attributes["Name"].Value;
-				string value2 = xmlNode.Attributes["Value"].Value;
-				SPField fieldByInternalName = saver.Item.Fields.GetFieldByInternalName(value);
-				saver.Item[value] = ConvertFieldValue(saver.Item, fieldByInternalName, value2, isAllDayEvent, regionalSettings);
+				string name = xmlNode.Attributes["Name"].Value;
+				string value = xmlNode.Attributes["Value"].Value;
+				SPField field = saver.Item.Fields.GetFieldByInternalName(name);
+				saver.Item[name] = ConvertFieldValue(saver.Item, field, value, isAllDayEvent, regionalSettings);
 			}
 		}
 		SharePointRetry.Run(saver.SaveItem);
@@ -524,19 +523,19 @@ public class CreateItemService
 	private static object ConvertFieldValue(SPListItem item, SPField field, string value, bool isAllDayEvent, SPRegionalSettings regionalSettings)
 	{
 		string internalName = field.InternalName;
-		SPFieldMultiLineText spfieldMultiLineText = field as SPFieldMultiLineText;
-		SPFieldDateTime spfieldDateTime = field as SPFieldDateTime;
+		SPFieldMultiLineText multiLineField = field as SPFieldMultiLineText;
+		SPFieldDateTime dateTimeField = field as SPFieldDateTime;
 		bool isEventDateField = internalName.Equals("EventDate", StringComparison.OrdinalIgnoreCase) || internalName.Equals("EndDate", StringComparison.OrdinalIgnoreCase);
 		if (isEventDateField & isAllDayEvent)
 		{
 			DateTime eventDate = DateTime.Parse(value, CultureInfo.InvariantCulture);
 			return eventDate.ToUniversalTime();
 		}
-		if (item.ParentList.BaseType != SPBaseType.DocumentLibrary && spfieldMultiLineText != null && spfieldMultiLineText.AppendOnly)
+		if (item.ParentList.BaseType != SPBaseType.DocumentLibrary && multiLineField != null && multiLineField.AppendOnly)
 		{
 			return null;
 		}
-		if (spfieldDateTime != null)
+		if (dateTimeField != null)
 		{
 			DateTime dateTime;
 			if (DateTime.TryParseExact(value, "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out dateTime))
@@ -559,12 +558,12 @@ public class CreateItemService
 		FieldUpdateSet updates = new FieldUpdateSet();
 		foreach (XmlNode node in xml.DocumentElement.SelectNodes("Properties/Property"))
 		{
-			string value = node.Attributes["Name"].Value;
-			string value2 = node.Attributes["Value"].Value;
-			SPFieldMultiLineText spfieldMultiLineText = item.Fields.GetFieldByInternalName(value) as SPFieldMultiLineText;
-			if (item.ParentList.BaseType != SPBaseType.DocumentLibrary && spfieldMultiLineText != null && spfieldMultiLineText.AppendOnly && !string.IsNullOrEmpty(value2))
+			string name = node.Attributes["Name"].Value;
+			string value = node.Attributes["Value"].Value;
+			SPFieldMultiLineText multiLineField = item.Fields.GetFieldByInternalName(name) as SPFieldMultiLineText;
+			if (item.ParentList.BaseType != SPBaseType.DocumentLibrary && multiLineField != null && multiLineField.AppendOnly && !string.IsNullOrEmpty(value))
 			{
-				updates.FieldValuesToUpdateAfterAuthorsAndTimeStamps[value] = value2;
+				updates.FieldValuesToUpdateAfterAuthorsAndTimeStamps[name] = value;
 			}
 		}
 		return updates;
@@ -596,21 +595,21 @@ public class CreateItemService
 	{
 		ItemSystemUpdater updater = new ItemSystemUpdater();
 		updater.Item = item;
-		bool flag = false;
+		bool updated = false;
 		foreach (SPFieldLookup field in updater.Item.Fields.OfType<SPFieldLookup>().Where(IsSelfLookup))
 		{
 			XmlNode propertyNode = xml.DocumentElement.SelectSingleNode(string.Format("Properties/Property[@Name='{0}']", field.InternalName));
 			if (propertyNode != null)
 			{
-				string text = propertyNode.Attributes["Value"].Value;
-				if (text.Contains("-2;#"))
+				string value = propertyNode.Attributes["Value"].Value;
+				if (value.Contains("-2;#"))
 				{
-					flag = true;
-					updater.Item[field.InternalName] = text.Replace("-2", updater.Item.ID.ToString(CultureInfo.InvariantCulture));
+					updated = true;
+					updater.Item[field.InternalName] = value.Replace("-2", updater.Item.ID.ToString(CultureInfo.InvariantCulture));
 				}
 			}
 		}
-		if (flag)
+		if (updated)
 		{
 			SharePointRetry.Run(updater.SystemUpdateItem);
 		}
@@ -624,7 +623,7 @@ public class CreateItemService
 		{
 			'.'
 		})[0]);
-		List<int> list = new List<int>();
+		List<int> versionIds = new List<int>();
 		SPListItemVersion version = SharePointRetry.Run(lookup.GetFirstVersion);
 		if (version == null)
 		{
@@ -632,15 +631,15 @@ public class CreateItemService
 		}
 		while (version.VersionId / 512 < targetMajor)
 		{
-			if (list.Count >= MaxPendingVersions && metadata.SupportItemCreationContinuation)
+			if (versionIds.Count >= MaxPendingVersions && metadata.SupportItemCreationContinuation)
 			{
 				break;
 			}
-			list.Add(version.VersionId);
+			versionIds.Add(version.VersionId);
 			lookup.Item.Update();
 			version = SharePointRetry.Run(lookup.ReloadFirstVersion);
 		}
-		foreach (int versionId in list)
+		foreach (int versionId in versionIds)
 		{
 			VersionDeleter deleter = new VersionDeleter
 			{
@@ -656,20 +655,20 @@ public class CreateItemService
 	{
 		MinorVersionMatcher matcher = new MinorVersionMatcher();
 		matcher.File = file;
-		string[] array = metadata.Version.Split(new char[]
+		string[] versionParts = metadata.Version.Split(new char[]
 		{
 			'.'
 		});
-		int majorVersion = int.Parse(array[0]);
-		int minorVersion = int.Parse(array[1]);
-		List<int> list = new List<int>();
+		int majorVersion = int.Parse(versionParts[0]);
+		int minorVersion = int.Parse(versionParts[1]);
+		List<int> versionIds = new List<int>();
 		while (matcher.File.MajorVersion < majorVersion)
 		{
-			if (list.Count >= MaxPendingVersions && metadata.SupportItemCreationContinuation)
+			if (versionIds.Count >= MaxPendingVersions && metadata.SupportItemCreationContinuation)
 			{
 				break;
 			}
-			list.Add(matcher.File.UIVersion);
+			versionIds.Add(matcher.File.UIVersion);
 			matcher.File.CheckOut();
 			string majorComment = (matcher.File.MajorVersion == majorVersion - 1 && minorVersion == 0) ? metadata.CheckInComment : null;
 			matcher.File.CheckIn(majorComment, SPCheckinType.MajorCheckIn);
@@ -699,7 +698,7 @@ public class CreateItemService
 			}
 			while (matcher.File.MinorVersion < minorVersion)
 			{
-				list.Add(matcher.File.UIVersion);
+				versionIds.Add(matcher.File.UIVersion);
 				matcher.File.CheckOut();
 				string minorComment = (matcher.File.MinorVersion == minorVersion - 1) ? metadata.CheckInComment : null;
 				matcher.File.CheckIn(minorComment, SPCheckinType.MinorCheckIn);
@@ -709,7 +708,7 @@ public class CreateItemService
 		{
 			matcher.VersionMatch = matcher.MatchesMajorVersion;
 		}
-		foreach (int versionId in list.Where(matcher.VersionMatch))
+		foreach (int versionId in versionIds.Where(matcher.VersionMatch))
 		{
 			try
 			{
@@ -820,10 +819,10 @@ public class CreateItemService
 	{
 		internal void WriteFieldValue(SPField field, string value)
 		{
-			this.Context.Item[field.InternalName] = ConvertFieldValue(this.Context.Item, field, value, this.IsCurrentVersion2, this.RegionalSettings);
+			this.Context.Item[field.InternalName] = ConvertFieldValue(this.Context.Item, field, value, this.IsAllDayEvent, this.RegionalSettings);
 		}
 
-		public bool IsCurrentVersion2;
+		public bool IsAllDayEvent;
 
 		public SPRegionalSettings RegionalSettings;
 
@@ -916,10 +915,10 @@ public class CreateItemService
 	{
 		internal void DeleteVersion()
 		{
-			SPListItemVersion versionFromID = this.VersionLookup.Item.Versions.GetVersionFromID(this.VersionId);
-			if (versionFromID != null)
+			SPListItemVersion version = this.VersionLookup.Item.Versions.GetVersionFromID(this.VersionId);
+			if (version != null)
 			{
-				versionFromID.Delete();
+				version.Delete();
 			}
 		}
 
