@@ -18,7 +18,8 @@ public static class BusinessDataUpdater
     public static void UpdateBusinessDataFields(SPListItem item, IEnumerable<BusinessDataFieldUpdate> businessDataFieldUpdates)
     {
         SharePointVersionCheck.EnsureSharePoint2007Site();
-        BusinessDataFieldUpdate businessDataFieldUpdate; using (IEnumerator<BusinessDataFieldUpdate> enumerator = businessDataFieldUpdates.GetEnumerator()) { while (enumerator.MoveNext()) { businessDataFieldUpdate = enumerator.Current;
+        foreach (BusinessDataFieldUpdate businessDataFieldUpdate in businessDataFieldUpdates)
+        {
             var field = item.ParentList.Fields.GetFieldByInternalName(businessDataFieldUpdate.FieldName);
             if (field == null)
             {
@@ -27,28 +28,28 @@ public static class BusinessDataUpdater
 
             var schema = XElement.Parse(field.SchemaXml);
 
-            var objLobSystemInstanceByName = ApplicationRegistry.GetLobSystemInstanceByName(schema.Attribute("SystemInstance").Value);
-            if (objLobSystemInstanceByName == null)
+            var lobSystemInstance = ApplicationRegistry.GetLobSystemInstanceByName(schema.Attribute("SystemInstance").Value);
+            if (lobSystemInstance == null)
             {
                 throw new ArgumentException("System instance not found");
             }
 
-            var objEntity = objLobSystemInstanceByName.GetEntities()[schema.Attribute("Entity").Value];
-            if (objEntity == null)
+            var entity = lobSystemInstance.GetEntities()[schema.Attribute("Entity").Value];
+            if (entity == null)
             {
                 throw new ArgumentException("Entity not found");
             }
 
-            object[] array = null;
+            object[] identifierValues = null;
             if (!string.IsNullOrEmpty(businessDataFieldUpdate.NewId))
             {
-                array = EntityInstanceIdEncoder.DecodeEntityInstanceId(businessDataFieldUpdate.NewId);
+                identifierValues = EntityInstanceIdEncoder.DecodeEntityInstanceId(businessDataFieldUpdate.NewId);
             }
 
             IEntityInstance entityInstance = null;
-            if (array != null)
+            if (identifierValues != null)
             {
-                entityInstance = objEntity.FindSpecific(array, objLobSystemInstanceByName);
+                entityInstance = entity.FindSpecific(identifierValues, lobSystemInstance);
             }
 
             // The lookup field stores the formatted value of the schema's BdcField, and the
@@ -64,14 +65,14 @@ public static class BusinessDataUpdater
             for (var i = 0; i < secondaryFieldWssNames.Length; i++)
             {
                 var fieldWssName = secondaryFieldWssNames[i];
-                var field2 = item.ParentList.Fields.GetFieldByInternalName(fieldWssName);
-                if (field2 != null)
+                var secondaryField = item.ParentList.Fields.GetFieldByInternalName(fieldWssName);
+                if (secondaryField != null)
                 {
-                    var schema2 = XElement.Parse(field2.SchemaXml);
-                    item[fieldWssName] = entityInstance != null ? entityInstance.GetFormatted(schema2.Attribute("BdcField").Value) : null;
+                    var secondarySchema = XElement.Parse(secondaryField.SchemaXml);
+                    item[fieldWssName] = entityInstance != null ? entityInstance.GetFormatted(secondarySchema.Attribute("BdcField").Value) : null;
                 }
             }
-        } }
+        }
 
         // This runs once, after every update is applied, so nothing is written if any field,
         // system instance or entity lookup throws first. It saves over the current version instead
@@ -82,13 +83,13 @@ public static class BusinessDataUpdater
     public static EntitySearchResult SearchEntities(string systemName, string entityName, string idColumnName, string query, int maxCount)
     {
         SharePointVersionCheck.EnsureSharePoint2007Site();
-        var lobSystemInstanceByName = ApplicationRegistry.GetLobSystemInstanceByName(systemName);
-        if (lobSystemInstanceByName == null)
+        var lobSystemInstance = ApplicationRegistry.GetLobSystemInstanceByName(systemName);
+        if (lobSystemInstance == null)
         {
             throw new ArgumentException("System instance not found");
         }
 
-        var entity = lobSystemInstanceByName.GetEntities()[entityName];
+        var entity = lobSystemInstance.GetEntities()[entityName];
         if (entity == null)
         {
             throw new ArgumentException("Entity not found");
@@ -106,7 +107,7 @@ public static class BusinessDataUpdater
         {
             var results = new List<EntityInstance>();
 
-			using (var instances = entity.FindFiltered(filters, lobSystemInstanceByName))
+			using (var instances = entity.FindFiltered(filters, lobSystemInstance))
 			{
 				// The counter advances before the limit is checked. With maxCount 0 one row is
 				// still fetched from the source but none is kept.
@@ -120,15 +121,11 @@ public static class BusinessDataUpdater
 					var instance = instances.Current;
 					var values = new List<string>();
 
-					using (var enumerator = columns.GetEnumerator())
+					foreach (var column in columns)
 					{
-						while (enumerator.MoveNext())
-						{
-							var column = enumerator.Current;
-							// Values follow the order of the columns, so Values[k] belongs to
-							// Columns[k]. An empty (null) value gives an empty string.
-							values.Add(Convert.ToString(instance.GetFormatted(column.Name)));
-						}
+						// Values follow the order of the columns, so Values[k] belongs to
+						// Columns[k]. An empty (null) value gives an empty string.
+						values.Add(Convert.ToString(instance.GetFormatted(column.Name)));
 					}
 
 					results.Add(new EntityInstance
@@ -162,7 +159,8 @@ public static class BusinessDataUpdater
     internal static FilterCollection BuildFinderFilters(Entity entity, string query)
     {
         var filters = entity.GetFinderFilters();
-        using (IEnumerator<ComparisonFilter> enumerator = filters.OfType<ComparisonFilter>().GetEnumerator()) { while (enumerator.MoveNext()) { var comparisonFilter = enumerator.Current;
+        foreach (var comparisonFilter in filters.OfType<ComparisonFilter>())
+        {
             // This check runs before the Equals check so wildcard filters never take the
             // exact-match path.
             var wildcardFilter = comparisonFilter as WildcardFilter;
@@ -176,14 +174,14 @@ public static class BusinessDataUpdater
             {
                 comparisonFilter.Value = query;
             }
-        } }
+        }
 
         return filters;
     }
 
     internal static List<EntityColumn> GetEntityColumns(Entity entity)
     {
-        var list = new List<EntityColumn>();
+        var columns = new List<EntityColumn>();
         string valueText = null;
 
         // The entity's Title property names the column that is always shown in the picker.
@@ -202,11 +200,11 @@ public static class BusinessDataUpdater
             {
                 showInPicker = true;
             }
-            else if (field.TypeDescriptor.GetProperties().TryGetValue("ShowInPicker", out var o))
+            else if (field.TypeDescriptor.GetProperties().TryGetValue("ShowInPicker", out var showInPickerValue))
             {
                 // Only a boxed true turns the flag on. Any other value, including the string
                 // "true", leaves it off.
-                showInPicker = true.Equals(o);
+                showInPicker = true.Equals(showInPickerValue);
             }
 
             var displayName = "";
@@ -220,9 +218,9 @@ public static class BusinessDataUpdater
 				displayName = field.DefaultDisplayName;
 			}
 
-			list.Add(new EntityColumn(field.Name, displayName, showInPicker));
+			columns.Add(new EntityColumn(field.Name, displayName, showInPicker));
         }
 
-        return list;
+        return columns;
     }
 }
