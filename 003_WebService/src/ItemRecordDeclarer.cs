@@ -16,39 +16,39 @@ public class ItemRecordDeclarer
 
 	public static void DeclareRecordWithHold(SPList list, int itemId, DateTime declaredDate)
 	{
-		SPListItem sPListItem = list.GetItemById(itemId);
+		SPListItem item = list.GetItemById(itemId);
 		// Falls back to site settings when the user has none.
-		SPRegionalSettings t = sPListItem.Web.CurrentUser.RegionalSettings;
-		if (t == null)
+		SPRegionalSettings regionalSettings = item.Web.CurrentUser.RegionalSettings;
+		if (regionalSettings == null)
 		{
-			t = sPListItem.Web.RegionalSettings;
+			regionalSettings = item.Web.RegionalSettings;
 		}
 		// Only UTC dates are converted; Local or Unspecified values are stored as given.
 		if (declaredDate.Kind == DateTimeKind.Utc)
 		{
-			declaredDate = t.TimeZone.UTCToLocalTime(declaredDate);
+			declaredDate = regionalSettings.TimeZone.UTCToLocalTime(declaredDate);
 		}
 		ItemHoldRecordStatus itemHoldRecordStatus;
-		if (!Records.IsRecord(sPListItem))
+		if (!Records.IsRecord(item))
 		{
-			Records.DeclareItemAsRecord(sPListItem);
+			Records.DeclareItemAsRecord(item);
 			// The item is fetched again after declaring, since the earlier instance no longer
 			// shows the record fields just set.
-			sPListItem = list.GetItemById(itemId);
+			item = list.GetItemById(itemId);
 		}
 		using (IDisposable scope = EventFiringScope.Disable())
 		{
-			itemHoldRecordStatus = (ItemHoldRecordStatus)sPListItem[HoldRecordStatusField];
+			itemHoldRecordStatus = (ItemHoldRecordStatus)item[HoldRecordStatusField];
 			// The lock icon needs both flags; either one alone leaves the overlay unchanged.
 			if ((itemHoldRecordStatus & ItemHoldRecordStatus.DeleteBlocked) == ItemHoldRecordStatus.DeleteBlocked
 				&& (itemHoldRecordStatus & ItemHoldRecordStatus.EditBlocked) == ItemHoldRecordStatus.EditBlocked)
 			{
-				sPListItem.IconOverlay = LockOverlayIcon;
+				item.IconOverlay = LockOverlayIcon;
 			}
-			sPListItem[DeclaredRecordField] = declaredDate;
+			item[DeclaredRecordField] = declaredDate;
 			// SystemUpdate(false) saves without a new version and without changing modified date
 			// or editor, so the declaration date does not touch version history.
-			sPListItem.SystemUpdate(false);
+			item.SystemUpdate(false);
 		}
 	}
 }

@@ -52,9 +52,9 @@ public static class PermissionSynchronizer
 		}
 		foreach (PermissionInformation permissionInformation in permissions.Permissions)
 		{
-			bool flag = false;
-			SPRoleAssignment member = item.RoleAssignments.Cast<SPRoleAssignment>().FirstOrDefault((SPRoleAssignment candidate) => candidate.Member.ID == permissionInformation.Principal.Id);
-			if (member == null)
+			bool isNew = false;
+			SPRoleAssignment roleAssignment = item.RoleAssignments.Cast<SPRoleAssignment>().FirstOrDefault((SPRoleAssignment candidate) => candidate.Member.ID == permissionInformation.Principal.Id);
+			if (roleAssignment == null)
 			{
 				SPPrincipal principal;
 				if (permissionInformation.Principal.PrincipalType == SPPrincipalType.SharePointGroup)
@@ -67,36 +67,36 @@ public static class PermissionSynchronizer
 				}
 				// A new assignment is only added to the item when at least one role ends up bound;
 				// otherwise it is discarded.
-				member = new SPRoleAssignment(principal);
-				flag = true;
+				roleAssignment = new SPRoleAssignment(principal);
+				isNew = true;
 			}
 			// Bindings are copied to a list first because the loop below removes from the live
 			// collection.
-			List<SPRoleDefinition> existingDefinitions = member.RoleDefinitionBindings.Cast<SPRoleDefinition>().ToList();
+			List<SPRoleDefinition> existingDefinitions = roleAssignment.RoleDefinitionBindings.Cast<SPRoleDefinition>().ToList();
 			foreach (RoleInformation wantedRole in permissionInformation.Roles)
 			{
 				if (!existingDefinitions.Any((SPRoleDefinition existing) => existing.Id == wantedRole.Id))
 				{
-					member.RoleDefinitionBindings.Add(item.ParentList.ParentWeb.RoleDefinitions.GetById(wantedRole.Id));
+					roleAssignment.RoleDefinitionBindings.Add(item.ParentList.ParentWeb.RoleDefinitions.GetById(wantedRole.Id));
 				}
 			}
 			foreach (SPRoleDefinition existingDefinition in existingDefinitions)
 			{
 				if (!permissionInformation.Roles.Any((RoleInformation wanted) => wanted.Id == existingDefinition.Id))
 				{
-					member.RoleDefinitionBindings.Remove(existingDefinition);
+					roleAssignment.RoleDefinitionBindings.Remove(existingDefinition);
 				}
 			}
-			if (flag)
+			if (isNew)
 			{
-				if (member.RoleDefinitionBindings.Count > 0)
+				if (roleAssignment.RoleDefinitionBindings.Count > 0)
 				{
-					item.RoleAssignments.Add(member);
+					item.RoleAssignments.Add(roleAssignment);
 				}
 			}
 			else
 			{
-				member.Update();
+				roleAssignment.Update();
 			}
 		}
 		// Principals present before but absent from the wanted set lose their assignment entirely,
@@ -104,10 +104,10 @@ public static class PermissionSynchronizer
 		IEnumerable<PermissionInformation> obsoletePermissions = itemPermissions.Permissions.Where((PermissionInformation current) => !permissions.Permissions.Any((PermissionInformation wanted) => wanted.Principal.Id == current.Principal.Id));
 		foreach (PermissionInformation obsoletePermission in obsoletePermissions)
 		{
-			SPRoleAssignment sPRoleAssignment = item.RoleAssignments.Cast<SPRoleAssignment>().FirstOrDefault((SPRoleAssignment candidate) => candidate.Member.ID == obsoletePermission.Principal.Id);
-			if (sPRoleAssignment != null)
+			SPRoleAssignment obsoleteAssignment = item.RoleAssignments.Cast<SPRoleAssignment>().FirstOrDefault((SPRoleAssignment candidate) => candidate.Member.ID == obsoletePermission.Principal.Id);
+			if (obsoleteAssignment != null)
 			{
-				item.RoleAssignments.Remove(sPRoleAssignment.Member);
+				item.RoleAssignments.Remove(obsoleteAssignment.Member);
 			}
 		}
 	}
@@ -120,16 +120,16 @@ public static class PermissionSynchronizer
 			DisplayName = principal.Name,
 			LoginName = principal.Name
 		};
-		SPGroup sPGroup = principal as SPGroup;
-		SPUser sPUser = principal as SPUser;
-		if (sPUser != null)
+		SPGroup group = principal as SPGroup;
+		SPUser user = principal as SPUser;
+		if (user != null)
 		{
 			// Domain groups come back as SPUser, so IsDomainGroup separates them from individual
 			// users.
-			result.PrincipalType = ((!sPUser.IsDomainGroup) ? SPPrincipalType.User : SPPrincipalType.SecurityGroup);
-			result.LoginName = sPUser.LoginName;
+			result.PrincipalType = ((!user.IsDomainGroup) ? SPPrincipalType.User : SPPrincipalType.SecurityGroup);
+			result.LoginName = user.LoginName;
 		}
-		else if (sPGroup != null)
+		else if (group != null)
 		{
 			result.PrincipalType = SPPrincipalType.SharePointGroup;
 		}
