@@ -23,13 +23,13 @@ public static class ListItemUpdater
         // exactly as given, without range checks.
         if (created.HasValue && created.Value.Kind == System.DateTimeKind.Utc)
         {
-            created = new System.Nullable<System.DateTime>(regionalSettings.TimeZone.UTCToLocalTime(created.Value));
-            created = new System.Nullable<System.DateTime>(ListItemUpdater.ClampToSharePointRange(created.Value));
+            created = regionalSettings.TimeZone.UTCToLocalTime(created.Value);
+            created = ListItemUpdater.ClampToSharePointRange(created.Value);
         }
         if (modified.HasValue && modified.Value.Kind == System.DateTimeKind.Utc)
         {
-            modified = new System.Nullable<System.DateTime>(regionalSettings.TimeZone.UTCToLocalTime(modified.Value));
-            modified = new System.Nullable<System.DateTime>(ListItemUpdater.ClampToSharePointRange(modified.Value));
+            modified = regionalSettings.TimeZone.UTCToLocalTime(modified.Value);
+            modified = ListItemUpdater.ClampToSharePointRange(modified.Value);
         }
         ListItemUpdater.SetAuthorAndCreated(item, authorId, created, editorId, modified);
     }
@@ -147,16 +147,16 @@ public static class ListItemUpdater
     {
         // A null argument rewrites the field with its current value, leaving it unchanged. The
         // same rule applies to Created, Editor and Modified.
-        item[Microsoft.SharePoint.SPBuiltInFieldId.Author] = authorId.HasValue ? (object)authorId.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Author];
-        item[Microsoft.SharePoint.SPBuiltInFieldId.Created] = created.HasValue ? (object)created.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Created];
+        item[Microsoft.SharePoint.SPBuiltInFieldId.Author] = authorId.HasValue ? authorId.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Author];
+        item[Microsoft.SharePoint.SPBuiltInFieldId.Created] = created.HasValue ? created.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Created];
         ListItemUpdater.SetEditorAndModified(item, editorId, modified);
     }
 
     /// <summary>Updates the metadata of the supplied list item.</summary>
     public static void SetEditorAndModified(Microsoft.SharePoint.SPListItem item, System.Nullable<int> editorId, System.Nullable<System.DateTime> modified)
     {
-        item[Microsoft.SharePoint.SPBuiltInFieldId.Editor] = editorId.HasValue ? (object)editorId.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Editor];
-        item[Microsoft.SharePoint.SPBuiltInFieldId.Modified] = modified.HasValue ? (object)modified.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Modified];
+        item[Microsoft.SharePoint.SPBuiltInFieldId.Editor] = editorId.HasValue ? editorId.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Editor];
+        item[Microsoft.SharePoint.SPBuiltInFieldId.Modified] = modified.HasValue ? modified.GetValueOrDefault() : item[Microsoft.SharePoint.SPBuiltInFieldId.Modified];
         ListItemUpdater.UpdateItem(item);
     }
 
@@ -297,7 +297,7 @@ public static class ListItemUpdater
         ListItemUpdater.MaximumDate = new System.DateTime(8900, 12, 31, 23, 59, 59);
         // The lookups run once per AppDomain. Any of the three fields may stay null when the
         // loaded SharePoint assembly lacks that signature.
-        ListItemUpdater.UpdateInternalWithElevenArguments = typeof(Microsoft.SharePoint.SPListItem).GetMethod("UpdateInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.InvokeMethod, (System.Reflection.Binder)null, new System.Type[]
+        ListItemUpdater.UpdateInternalWithElevenArguments = typeof(Microsoft.SharePoint.SPListItem).GetMethod("UpdateInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.InvokeMethod, null, new System.Type[]
         {
             typeof(bool),
             typeof(bool),
@@ -310,8 +310,8 @@ public static class ListItemUpdater
             typeof(bool),
             typeof(bool),
             typeof(bool)
-        }, (System.Reflection.ParameterModifier[])null);
-        ListItemUpdater.UpdateInternalWithTenArguments = typeof(Microsoft.SharePoint.SPListItem).GetMethod("UpdateInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.InvokeMethod, (System.Reflection.Binder)null, new System.Type[]
+        }, null);
+        ListItemUpdater.UpdateInternalWithTenArguments = typeof(Microsoft.SharePoint.SPListItem).GetMethod("UpdateInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.InvokeMethod, null, new System.Type[]
         {
             typeof(bool),
             typeof(bool),
@@ -323,8 +323,8 @@ public static class ListItemUpdater
             typeof(bool),
             typeof(bool),
             typeof(bool)
-        }, (System.Reflection.ParameterModifier[])null);
-        ListItemUpdater.UpdateInternalWithNineArguments = typeof(Microsoft.SharePoint.SPListItem).GetMethod("UpdateInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.InvokeMethod, (System.Reflection.Binder)null, new System.Type[]
+        }, null);
+        ListItemUpdater.UpdateInternalWithNineArguments = typeof(Microsoft.SharePoint.SPListItem).GetMethod("UpdateInternal", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.InvokeMethod, null, new System.Type[]
         {
             typeof(bool),
             typeof(bool),
@@ -335,7 +335,7 @@ public static class ListItemUpdater
             typeof(bool),
             typeof(bool),
             typeof(bool)
-        }, (System.Reflection.ParameterModifier[])null);
+        }, null);
     }
 
     /// <summary>

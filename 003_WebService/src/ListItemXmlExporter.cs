@@ -239,7 +239,7 @@ public static class ListItemXmlExporter
 		{
 			// The cast throws if the property is missing or not an int; ExportListItem's catch
 			// then returns error text.
-			docStoreVersion = new int?((int)file.Properties["vti_docstoreversion"]);
+			docStoreVersion = (int)file.Properties["vti_docstoreversion"];
 		}
 		return docStoreVersion;
 	}
@@ -249,7 +249,7 @@ public static class ListItemXmlExporter
 		int? docStoreVersion = null;
 		if (fileVersion != null)
 		{
-			docStoreVersion = new int?((int)fileVersion.Properties["vti_docstoreversion"]);
+			docStoreVersion = (int)fileVersion.Properties["vti_docstoreversion"];
 		}
 		return docStoreVersion;
 	}

@@ -176,10 +176,8 @@ public static class WorkflowHistoryExporter
             // The current user is added as a plain user, with both group flags false.
             workflowConstant.UsageSecurity.Add(new WorkflowConstantSecurity(loginName, false, false));
 
-            foreach (var constantUsageSecurity in constant.UsageSecurity)
+            foreach (var principal in constant.UsageSecurity)
             {
-                var principal = constantUsageSecurity;
-
                 // Login names are matched without regard to case. This skips the current user and
                 // any repeated principal, so each login is added once.
                 if (workflowConstant.UsageSecurity.All(p => !p.Username.Equals(principal.LoginName, StringComparison.OrdinalIgnoreCase)))

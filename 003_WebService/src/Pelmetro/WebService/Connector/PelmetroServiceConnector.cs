@@ -936,8 +936,7 @@ namespace Pelmetro.WebService.Connector
 				// Allows writes through this web without a form digest check. The web is opened
 				// here and disposed by the using block, so the flag does not outlive the call.
 				web.AllowUnsafeUpdates = true;
-				var result = methodToExecuteInUnsafeContext(web);
-				return result;
+				return methodToExecuteInUnsafeContext(web);
 			}
 		}
 
