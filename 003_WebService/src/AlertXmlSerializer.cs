@@ -344,7 +344,7 @@ public static class AlertXmlSerializer
         filter.AlertType = alertType;
         filter.ListId = listId;
 
-        List<SPAlert> alerts = alertCollection.Cast<SPAlert>().Where(filter.MatchesListOrType).ToList();
+        List<SPAlert> alerts = alertCollection.Cast<SPAlert>().Where(filter.MatchesListAndType).ToList();
 
         StringBuilder output = new StringBuilder();
         using (StringWriter stringWriter = new StringWriter(output, CultureInfo.InvariantCulture))
@@ -765,7 +765,7 @@ public static class AlertXmlSerializer
         public SPAlertType AlertType;
         public Guid ListId;
 
-        internal bool MatchesListOrType(SPAlert alert)
+        internal bool MatchesListAndType(SPAlert alert)
         {
             // Alerts with user id 0 are skipped, because import resolves the owner by that id.
             return alert.AlertType == this.AlertType

@@ -706,7 +706,7 @@ public class CreateItemService
 		}
 		if (matcher.VersionMatch == null)
 		{
-			matcher.VersionMatch = matcher.MatchesMajorVersion;
+			matcher.VersionMatch = matcher.IsNotCurrentMajorVersion;
 		}
 		foreach (int versionId in versionIds.Where(matcher.VersionMatch))
 		{
@@ -929,7 +929,7 @@ public class CreateItemService
 
 	private sealed class MinorVersionMatcher
 	{
-		internal bool MatchesMajorVersion(int versionId)
+		internal bool IsNotCurrentMajorVersion(int versionId)
 		{
 			return versionId / 512 != this.File.MajorVersion || versionId % 512 != 0;
 		}
